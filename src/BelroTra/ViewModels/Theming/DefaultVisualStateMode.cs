@@ -1,0 +1,11 @@
+namespace BelroTra.ViewModels.Theming;
+
+/// <summary>
+/// How a button's default visual state is shown.
+/// </summary>
+internal enum DefaultVisualStateMode
+{
+    Normal,
+    None,
+    Blank
+}

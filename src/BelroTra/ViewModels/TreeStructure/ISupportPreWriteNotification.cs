@@ -1,0 +1,9 @@
+namespace BelroTra.ViewModels.TreeStructure;
+
+internal interface ISupportPreWriteNotification
+{
+    /// <summary>
+    /// Called before the node is written out.
+    /// </summary>
+    void PreWriteNotification();
+}

@@ -1,0 +1,11 @@
+namespace BelroTra.ViewModels.TreeStructure;
+
+/// <summary>
+/// Operation passed to INode.OnLoad.
+/// </summary>
+internal enum LoadOperation
+{
+    Load,
+    LoadExisting,
+    Unload
+}

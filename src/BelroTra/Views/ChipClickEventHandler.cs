@@ -1,0 +1,4 @@
+namespace BelroTra.Views;
+
+/// <summary>Defines the method that handles Click events on Chips in a ChipPanel.</summary>
+internal delegate void ChipClickEventHandler(object sender, ChipClickEventArgs e);

@@ -1,0 +1,13 @@
+namespace Scripting.Utilities;
+
+/// <summary>
+/// Parity for serial links.
+/// </summary>
+internal enum SerialParity
+{
+    None,
+    Odd,
+    Even,
+    Mark,
+    Space
+}

@@ -1,0 +1,6 @@
+namespace WpfFramework.Mvvm.Commanding;
+
+internal interface IDraggable
+{
+    DragType GetDragType();
+}

@@ -1,0 +1,9 @@
+namespace WpfFramework.Mvvm;
+
+internal interface ISupportIsReadOnly
+{
+    /// <summary>
+    /// True when the object may not be edited.
+    /// </summary>
+    bool IsReadOnly { get; }
+}

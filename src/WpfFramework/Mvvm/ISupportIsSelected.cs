@@ -1,0 +1,11 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace WpfFramework.Mvvm;
+
+internal interface ISupportIsSelected
+{
+    /// <summary>
+    /// Selection flag that can be bound.
+    /// </summary>
+    bool IsSelected { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace WpfFramework.Utilities;
+
+/// <summary>
+/// Stages of an operation.
+/// </summary>
+internal enum OperationState
+{
+    Begun,
+    Completed
+}
