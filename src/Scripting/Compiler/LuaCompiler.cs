@@ -163,7 +163,7 @@ namespace Scripting.Compiler
                 // Both results are reset first so that a failed compile never leaves output from
                 // an earlier run in place.
                 LastByteCode = Array.Empty<byte>();
-                LastErrors = Array.Empty<(int offset, string message)>();
+                LastErrors = Array.Empty<(int line, string message)>();
                 if (SimplifiedByteCode) return CompileSimplifiedByteCode(scriptReaderFactory, analyser);
                 return CompileStandardByteCode(scriptReaderFactory);
             }
@@ -171,7 +171,7 @@ namespace Scripting.Compiler
 
         /// <summary>
         /// Pass setLastByteCode as false to run the external compiler only for its syntax check;
-        /// its output stream is then never read.
+        /// its output is then discarded.
         /// </summary>
         private bool CompileStandardByteCode(Func<TextReader> scriptReaderFactory, bool setLastByteCode = true)
         {
@@ -194,6 +194,16 @@ namespace Scripting.Compiler
                 });
                 if (proc is null) return false;
 
+                // Stdout is drained on its own task while stderr is read below, so neither pipe can
+                // fill up and stall the compiler. The base stream is copied, not the text reader,
+                // so the binary chunk is never decoded as characters.
+                var stdOutTask = Task.Run(() =>
+                {
+                    var memoryStream = new MemoryStream();
+                    proc.StandardOutput.BaseStream.CopyTo(memoryStream);
+                    return memoryStream.ToArray();
+                });
+
                 var procStdin = proc.StandardInput;
                 using (var r = scriptReaderFactory())
                 {
@@ -203,8 +213,6 @@ namespace Scripting.Compiler
                     // finishes once it sees end of input.
                     procStdin.Close();
 
-                    // Stderr is read to the end before stdout is touched. A large stdout could
-                    // fill its pipe and stall the process before that happens.
                     var stdErrData = proc.StandardError.ReadToEnd();
                     if (stdErrData.Length > 0)
                     {
@@ -217,21 +225,13 @@ namespace Scripting.Compiler
                             // The line group can match an empty string, and int.Parse then throws;
                             // the catch below turns that into a plain failed compile.
                             var lineNum = int.Parse(errorMatch.Groups["line"].Value, CultureInfo.InvariantCulture);
-                            LastErrors = new (int offset, string message)[] {(lineNum, errorMatch.Groups["error"].Value)};
+                            LastErrors = new (int line, string message)[] {(lineNum, errorMatch.Groups["error"].Value)};
                         }
                     }
 
+                    var stdOutData = stdOutTask.Result;
                     if (setLastByteCode)
-                    {
-                        var procStdOut = proc.StandardOutput;
-                        // The base stream is copied, not the text reader, so the binary chunk is
-                        // never decoded as characters.
-                        var procStdOutData = procStdOut.BaseStream;
-                        var memoryStream = new MemoryStream();
-                        procStdOutData.CopyTo(memoryStream);
-                        memoryStream.Seek(0, SeekOrigin.Begin);
-                        LastByteCode = memoryStream.ToArray();
-                    }
+                        LastByteCode = stdOutData;
                 }
 
                 if (!proc.HasExited) proc.WaitForExit();
@@ -300,9 +300,7 @@ namespace Scripting.Compiler
             if (function.Equals("button_reset_visual_state", StringComparison.Ordinal)) { AppendButtonResetVisualStateFunc(arguments); return; }
             if (function.Equals("button_set_colour", StringComparison.Ordinal)) { AppendButtonSetColorFunc(arguments, false); return; }
             if (function.Equals("button_set_alt_colour", StringComparison.Ordinal)) { AppendButtonSetColorFunc(arguments, true); return; }
-            // button_use_alt passes ButtonLevelFlagUserDim (0x10), not ButtonFlagAltColor (0x01),
-            // as its flag word.
-            if (function.Equals("button_use_alt", StringComparison.Ordinal)) { AppendButtonSetFlagFunc(arguments, ButtonLevelFlagUserDim); return; }
+            if (function.Equals("button_use_alt", StringComparison.Ordinal)) { AppendButtonSetFlagFunc(arguments, ButtonFlagAltColor); return; }
             if (function.Equals("button_set_dim", StringComparison.Ordinal)) { AppendButtonSetLevelFlagFunc(arguments, ButtonLevelFlagUserDim); return; }
             if (function.Equals("button_set_bright", StringComparison.Ordinal)) { AppendButtonSetLevelFlagFunc(arguments, ButtonLevelFlagUserBright); return; }
             if (function.Equals("button_set_off", StringComparison.Ordinal)) { AppendButtonSetLevelFlagFunc(arguments, ButtonLevelFlagUserOff); return; }
@@ -786,8 +784,8 @@ namespace Scripting.Compiler
         public byte[] LastByteCode { get; private set; } = Array.Empty<byte>();
 
         /// <summary>
-        /// Despite its name, offset here holds the line number the compiler reported.
+        /// The line number the compiler reported, with its message.
         /// </summary>
-        public (int offset, string message)[] LastErrors { get; private set; } = Array.Empty<(int, string)>();
+        public (int line, string message)[] LastErrors { get; private set; } = Array.Empty<(int, string)>();
     }
 }

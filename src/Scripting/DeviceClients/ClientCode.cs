@@ -24,6 +24,7 @@ internal sealed class ClientCode
                 case ClientCodeType.Action:
                 case ClientCodeType.Response:
                 case ClientCodeType.SetStateProperty:
+                case ClientCodeType.SetRangeProperty:
                     return true;
                 default:
                     return false;
@@ -63,6 +64,12 @@ internal sealed class ClientCode
     public RangeDefinition FirstRange => Ranges[0];
 
     public ChecksumDefinition Checksum => checksum_ ?? throw new InvalidOperationException();
+
+    public bool TryGetChecksum([NotNullWhen(returnValue: true)] out ChecksumDefinition? checksum)
+    {
+        checksum = checksum_;
+        return checksum_ is not null;
+    }
 
     public byte[] ByteCode { get; }
 

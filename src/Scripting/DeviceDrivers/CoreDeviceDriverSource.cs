@@ -20,7 +20,7 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
   private const string DbFileName = "DeviceDrivers.db";
   private const string BeaconFileName = DbFileName + ".beacon2";
 
-  private LiteDatabase db_;
+  private LiteDatabase? db_;
   #endregion
 
   #region Constructors
@@ -28,7 +28,9 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
   public CoreDeviceDriverSource()
   {
     // The database stays open for the object's lifetime and is released in DisposeUnmanaged.
-    this.db_ = OpenDatabase(readOnly: true);
+    // Until the installer has fetched the file, the source is empty.
+    if (File.Exists(JoinPath(DbFileName)))
+      this.db_ = OpenDatabase(readOnly: true);
   }
 
   #endregion
@@ -43,7 +45,7 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
     // database.
     var db = this.db_;
     this.db_ = null;
-    db.Dispose();
+    db?.Dispose();
   }
 
   protected override void ReGenerateDeviceIndexInternal(out bool updated)
@@ -54,8 +56,11 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
   public override IEnumerable<DeviceDescriptionInternal> GetDevices(PhysicalPort port)
   {
     // Lazy query: records are read only while the result is enumerated, so the database must still
-    // be open then.
+    // be open then. The library merges its sources in ordinal order, so the records are sorted so.
+    if (this.db_ == null)
+      return [];
     return this.db_.GetCollection<DeviceDescriptionRecord>(GetIndexCollectionName(port)).Query().ToEnumerable()
+      .OrderBy(record => record.IndexedName, StringComparer.Ordinal)
       .Select(record => new DeviceDescriptionInternal(
         new DeviceKey(record.Name, record.ManufacturerLength, record.VariantLength, port), record.Category,
         record.DriverKey));
@@ -64,10 +69,13 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
   public override IEnumerable<DeviceDescriptionInternal> GetDevices(string indexedFilter, PhysicalPort port)
   {
     // The filter is an ordinal, case-sensitive substring match against the stored IndexedName.
+    if (this.db_ == null)
+      return [];
     return
       this.db_.GetCollection<DeviceDescriptionRecord>(GetIndexCollectionName(port)).Query()
         .Where(record => record.IndexedName.Contains(indexedFilter, StringComparison.Ordinal))
         .ToEnumerable()
+        .OrderBy(record => record.IndexedName, StringComparer.Ordinal)
         .Select(record => new DeviceDescriptionInternal(
           new DeviceKey(record.Name, record.ManufacturerLength, record.VariantLength, port), record.Category,
           record.DriverKey));
@@ -76,7 +84,7 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
   public override bool TryGetDevice(string indexedName, PhysicalPort port,
     [NotNullWhen(true)] out DeviceDescriptionInternal device)
   {
-    var record = this.db_.GetCollection<DeviceDescriptionRecord>(GetIndexCollectionName(port))
+    var record = this.db_?.GetCollection<DeviceDescriptionRecord>(GetIndexCollectionName(port))
       .FindOne(record => record.IndexedName.Equals(indexedName, StringComparison.Ordinal));
     if (record != null)
     {
@@ -102,7 +110,7 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
 
   public override byte[] GetSourceSignature(string location)
   {
-    var record = this.db_.GetCollection<DeviceDriverRecord>(GetDriverCollectionName())
+    var record = this.db_?.GetCollection<DeviceDriverRecord>(GetDriverCollectionName())
       .FindOne(record => record.Key.Equals(location, StringComparison.Ordinal));
     // An unknown location returns an empty signature rather than null.
     return record == null ? Array.Empty<byte>() : record.Signature;
@@ -110,7 +118,7 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
 
   public override Stream GetSource(string location)
   {
-    var record = this.db_.GetCollection<DeviceDriverRecord>(GetDriverCollectionName())
+    var record = this.db_?.GetCollection<DeviceDriverRecord>(GetDriverCollectionName())
       .FindOne(record => record.Key.Equals(location, StringComparison.Ordinal));
     // The stream is read-only over the stored bytes; an unknown location returns null.
     return record == null ? null : new MemoryStream(record.Source, writable: false);
@@ -150,20 +158,20 @@ internal sealed class CoreDeviceDriverSource: DeviceDriverSource
 
   private static string GetIndexCollectionName(PhysicalPort port)
   {
-    // Collection names follow the DeviceDriverLibrary property names, so renaming those properties
-    // changes the stored collections. Any other port throws.
+    // The names are those of the stored collections, so they must not change. Any other port
+    // throws.
     return port switch
     {
-      PhysicalPort.Serial => nameof(DeviceDriverLibrary.SerialDevices),
-      PhysicalPort.Ethernet => nameof(DeviceDriverLibrary.EthernetDevices),
-      PhysicalPort.InfraRed => nameof(DeviceDriverLibrary.InfraRedDevices),
+      PhysicalPort.Serial => "SerialDevices",
+      PhysicalPort.Ethernet => "EthernetDevices",
+      PhysicalPort.InfraRed => "InfraRedDevices",
       _ => throw new InvalidOperationException()
     };
   }
 
   private static string GetDriverCollectionName()
   {
-    return nameof(DeviceDriverLibrary.Drivers);
+    return "Drivers";
   }
 
   /// <summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using LiteDB;
 using LibGit2Sharp;
@@ -32,7 +33,7 @@ internal sealed class DeveloperDeviceDriverSource: FileDeviceDriverSource
   #region Constructors
 
   public DeveloperDeviceDriverSource()
-    : base(JoinPath(FolderName), scanSources: true)
+    : base(JoinPath(FolderName), recursiveSearch: true)
   {
   }
 
@@ -50,7 +51,7 @@ internal sealed class DeveloperDeviceDriverSource: FileDeviceDriverSource
     var url = RepositryURL;
     var path = GetFolderPathStatic();
 
-    var options = new CloneOptions { CredentialsProvider = CredentialsProvider };
+    var options = new CloneOptions { FetchOptions = { CredentialsProvider = CredentialsProvider } };
     ConsoleLog("Cloning drivers...");
     // Failures are only logged, so callers cannot tell success from failure.
     try

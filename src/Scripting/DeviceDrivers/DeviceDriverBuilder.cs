@@ -157,9 +157,6 @@ namespace Scripting.DeviceDrivers {
 			CanSetVariant = false;
 			CanSetCategory = false;
 			CanSetConnection = false;
-			if (Protcol is null) {
-				LogError("ConnectionProtocol not set");
-			}
 		}
 
 		private bool IsEntity(string name) => IndexOfEntity(name) != -1;

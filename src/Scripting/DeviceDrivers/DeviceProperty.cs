@@ -61,7 +61,9 @@ internal sealed class DeviceProperty : IDeviceElement
             var states = new List<string>();
             foreach (var cc in clientCodes_)
             {
-                if (cc.Type == ClientCodeType.SetStateProperty)
+                // A state can come from both a setter and a getter response; it is listed once.
+                if (cc.Type is ClientCodeType.SetStateProperty or ClientCodeType.GetStatePropertyResponse
+                    && !states.Contains(cc.State))
                     states.Add(cc.State);
             }
 

@@ -145,7 +145,10 @@ namespace Scripting.DeviceDrivers
         public static DeviceDriver CreateDeviceDriver(DeviceKey device, string sourcePath, byte[] sourceSignature, Stream stream)
         {
             var builder = new DeviceDriverBuilder(device, sourcePath, sourceSignature);
-            DriverParser.ParseDriver(stream, builder);
+            // A driver with errors is logged by the builder and loads as an empty driver, since its
+            // client codes may be incomplete.
+            if (!DriverParser.ParseDriver(stream, builder))
+                return DeviceDriver.Empty(device, builder.GetProtocol());
             return builder.Create();
         }
 
@@ -368,7 +371,7 @@ namespace Scripting.DeviceDrivers
             // A response line attaches to whatever kind of line came just before it, so '<' lines
             // must directly follow their action, setter or getter.
             var type = builder.LastLine;
-            if (type == LastLineType.SetProperty || type == LastLineType.ActionCommand)
+            if (type == LastLineType.SetProperty || type == LastLineType.Action)
                 builder.AddResponse(respLine);
             else if (builder.LastLine == LastLineType.GetStatePropertyResponse)
             {
@@ -418,7 +421,7 @@ namespace Scripting.DeviceDrivers
             // Only the first ":=" splits key from value, so a value may itself contain ":=". For
             // example, "Vol := X:=1" gives key "Vol" and value "X:=1".
             var colonIndex = trimmedLine.IndexOf(":=");
-            key = colonIndex != -1 ? trimmedLine.Slice(0, colonIndex).TrimEnd() : trimmedLine;
+            key = colonIndex != -1 ? trimmedLine.Slice(0, colonIndex).Trim() : trimmedLine.Trim();
         }
 
         private static void GetValue(this ReadOnlySpan<char> trimmedLine, out ReadOnlySpan<char> value)

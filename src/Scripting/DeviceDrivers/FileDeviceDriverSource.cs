@@ -17,11 +17,11 @@ namespace Scripting.DeviceDrivers
 
         private readonly bool recursiveSearch_;
 
-        private readonly SortedList<string, DeviceDescriptionEx> serialDeviceList_ = new SortedList<string, DeviceDescriptionEx>();
+        private readonly SortedList<string, DeviceDescriptionEx> serialDeviceList_ = new SortedList<string, DeviceDescriptionEx>(StringComparer.Ordinal);
 
-        private readonly SortedList<string, DeviceDescriptionEx> ethernetDeviceList_ = new SortedList<string, DeviceDescriptionEx>();
+        private readonly SortedList<string, DeviceDescriptionEx> ethernetDeviceList_ = new SortedList<string, DeviceDescriptionEx>(StringComparer.Ordinal);
 
-        private readonly SortedList<string, DeviceDescriptionEx> infraRedDeviceList_ = new SortedList<string, DeviceDescriptionEx>();
+        private readonly SortedList<string, DeviceDescriptionEx> infraRedDeviceList_ = new SortedList<string, DeviceDescriptionEx>(StringComparer.Ordinal);
 
         private bool reGenerateIndexUpdate_;
 
@@ -67,7 +67,7 @@ namespace Scripting.DeviceDrivers
             _ => throw new NotSupportedException(),
         };
 
-        protected IList<DeviceDescriptionEx> GetDevicesInternal(PhysicalPort port) => SelectList(port).Values;
+        protected IList<DeviceDescriptionEx> GetDevicesInternal(PhysicalPort port) => SelectList(port).Values.Where((DeviceDescriptionEx desc) => desc.Available).ToList();
 
         public override IEnumerable<DeviceDescriptionInternal> GetDevices(PhysicalPort port) => SelectList(port).Values.Where((DeviceDescriptionEx desc) => desc.Available);
 

@@ -11,7 +11,7 @@ sealed class UserDeviceDriverSource : FileDeviceDriverSource
 	/// Only the given folder is scanned; subfolders are ignored.
 	/// </summary>
 	public UserDeviceDriverSource(string folderPath)
-		: base(folderPath, includeSubFolders: false)
+		: base(folderPath, recursiveSearch: false)
 		{
 		}
 	}

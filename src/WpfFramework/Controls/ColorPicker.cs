@@ -80,7 +80,7 @@ namespace WpfFramework.Controls
 
         public static readonly DependencyProperty RecentColorTableProperty =
             DependencyProperty.Register("RecentColorTable", typeof(IRecentColorTable), typeof(ColorPicker),
-                new FrameworkPropertyMetadata(RecentColorTable.Default, OnRecentColorTableChanged));
+                new FrameworkPropertyMetadata(Types.RecentColorTable.Default, OnRecentColorTableChanged));
 
         private static readonly DependencyProperty RecentColorTableVisibilityProperty =
             DependencyProperty.Register("RecentColorTableVisibility", typeof(Visibility), typeof(ColorPicker),

@@ -647,7 +647,7 @@ namespace WpfFramework.Controls {
 			if(e.OriginalSource == control) {
 				if(
 					Mouse.Captured is 
-					DependencyObject mouseCapturedTarget1 && !IsVisualAncestorOf(control, mouseCapturedTarget1)
+					DependencyObject mouseCapturedTarget1 && !ControlHelper.IsVisualAncestorOf(control, mouseCapturedTarget1)
 				) { 
 					control.ClosePopup();
 				}
@@ -659,7 +659,7 @@ namespace WpfFramework.Controls {
 			// that clicks outside are still seen.
 			if(
 				e.OriginalSource is 
-				DependencyObject mouseCapturedTarget2 && IsVisualAncestorOf(control, mouseCapturedTarget2)
+				DependencyObject mouseCapturedTarget2 && ControlHelper.IsVisualAncestorOf(control, mouseCapturedTarget2)
 			) { 
 				Mouse.Capture(control, CaptureMode.SubTree); 
 			}

@@ -20,6 +20,8 @@ namespace WpfFramework.Mvvm
 
         public ServiceClassAttribute() { }
 
+        public ServiceClassAttribute(Type serviceType) { ServiceType = serviceType; }
+
         public Type? ServiceType
         {
             // Throws when several types were set through the plural property, since no single type

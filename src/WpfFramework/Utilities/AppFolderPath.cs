@@ -51,10 +51,22 @@ internal readonly struct AppFolderPath : IEquatable<AppFolderPath> {
           ? new string(path)
           : AppFolder.JoinPath(path[RelativePathPrefix.Length..], includePersonal);
 
-  public static string MakeAbsolute(string path, bool includePersonal = true) => !path
-      .StartsWith(RelativePathPrefix)
-      ? path
-      : AppFolder.JoinPath(path.AsSpan()[RelativePathPrefix.Length..], includePersonal);
+  /// <summary>
+  /// With checkExists, a relative path that is missing from the preferred folder resolves to the
+  /// other folder when it exists there, since MakeRelative strips either folder to ".\".
+  /// </summary>
+  public static string MakeAbsolute(string path, bool includePersonal = true, bool checkExists = false) {
+    if (!path.StartsWith(RelativePathPrefix))
+      return path;
+    ReadOnlySpan<char> relative = path.AsSpan()[RelativePathPrefix.Length..];
+    string absolute = AppFolder.JoinPath(relative, includePersonal);
+    if (checkExists && !Path.Exists(absolute)) {
+      string other = AppFolder.JoinPath(relative, !includePersonal);
+      if (Path.Exists(other))
+        return other;
+    }
+    return absolute;
+  }
 
   /// <summary>
   /// The app folder is tried first, so a path under both folders is made relative to the app

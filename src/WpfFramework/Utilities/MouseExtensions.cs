@@ -28,7 +28,7 @@ namespace WpfFramework.Utilities {
     /// Returns the cursor position relative to the top-left corner of the visual, in WPF units; the
     /// visual must be connected to a window so its presentation source is not null.
     /// </summary>
-    public static Point GetPosition(Visual visual) {
+    public static Point GetPosition(this Visual visual) {
       NativeMethods.WindowsPoint position = new();
       NativeMethods.GetCursorPos(ref position);
       PresentationSource presentationSource = PresentationSource.FromVisual(visual)!;

@@ -77,8 +77,7 @@ namespace WpfFramework.Controls.Converters
 
             if (p is string strParam)
             {
-                // The type passed is the parameter's type, string, not targetType.
-                return Enum.Parse(p.GetType(), strParam);
+                return Enum.Parse(targetType, strParam);
             }
 
             if (p.GetType().GetTypeInfo().IsEnum)

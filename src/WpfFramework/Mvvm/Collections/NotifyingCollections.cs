@@ -790,6 +790,9 @@ namespace WpfFramework.Mvvm.Collections
 
     internal interface IObservableList<T> : IListEx<T>, IObservableReadOnlyList<T>
     {
+        new int Count { get; }
+
+        new T this[int index] { get; }
     }
 
     /// <summary>

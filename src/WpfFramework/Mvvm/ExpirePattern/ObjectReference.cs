@@ -78,14 +78,14 @@ namespace WpfFramework.Mvvm.ExpirePattern
         }
 
         /// <summary>
-        /// Strong lifetime subscribes directly, so the target keeps this reference alive; any other
+        /// SourceOutlivesTarget subscribes directly, so the target keeps this reference alive; any other
         /// lifetime goes through weak event managers.
         /// </summary>
         private void ConnectTarget(T target)
         {
             if (target is INotifyExpired expired)
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     expired.Expired += OnTargetExpired;
                 }
@@ -97,7 +97,7 @@ namespace WpfFramework.Mvvm.ExpirePattern
 
             if (target is INotifyPropertyChanged changed)
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     changed.PropertyChanged += OnTargetPropertyChanged;
                 }
@@ -113,7 +113,7 @@ namespace WpfFramework.Mvvm.ExpirePattern
         {
             if (target is INotifyExpired expired)
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     expired.Expired -= OnTargetExpired;
                 }
@@ -125,7 +125,7 @@ namespace WpfFramework.Mvvm.ExpirePattern
 
             if (target is INotifyPropertyChanged changed)
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     changed.PropertyChanged -= OnTargetPropertyChanged;
                 }

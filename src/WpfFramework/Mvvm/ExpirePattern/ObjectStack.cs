@@ -143,7 +143,7 @@ namespace WpfFramework.Mvvm.ExpirePattern
             // One Expired subscription per object, however many times it is pushed.
             if (@object is INotifyExpired expired && !stack_.Any(stackObject => @object == stackObject))
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     expired.Expired += OnExpired;
                 }
@@ -158,7 +158,7 @@ namespace WpfFramework.Mvvm.ExpirePattern
         {
             if (@object is INotifyPropertyChanged changed)
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     changed.PropertyChanged += OnPropertyChanged;
                 }
@@ -173,7 +173,7 @@ namespace WpfFramework.Mvvm.ExpirePattern
         {
             if (@object is INotifyExpired expired && !stack_.Any(stackObject => @object == stackObject))
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     expired.Expired -= OnExpired;
                 }
@@ -188,7 +188,7 @@ namespace WpfFramework.Mvvm.ExpirePattern
         {
             if (@object is INotifyPropertyChanged changed)
             {
-                if (lifetimeType_ == LifetimeType.Strong)
+                if (lifetimeType_ == LifetimeType.SourceOutlivesTarget)
                 {
                     changed.PropertyChanged -= OnPropertyChanged;
                 }
