@@ -2,7 +2,8 @@ using DeviceId;
 using Microsoft.Extensions.ObjectPool;
 using BelroTra.Dashboard.ViewModels;
 using BelroTra.Installer;
-using BelroTra.Scripting.DeviceDrivers;
+using CommandLine;
+using Scripting.DeviceDrivers;
 using BelroTra.ViewModels;
 using BelroTra.ViewModels.Devices;
 using RestSharp;
@@ -135,20 +136,19 @@ namespace BelroTra
                 Options.DriverDeveloper = true;
             }
 
-            var driverLibrary = DeviceDriverLibrary.Create(developerDrivers ? Scripting.DeviceDrivers.LibraryMode.Developer : Scripting.DeviceDrivers.LibraryMode.User, commandOptions.CloneDrivers);
+            var driverLibrary = DeviceDriverLibrary.Create(developerDrivers ? LibraryMode.Development : LibraryMode.Standard, commandOptions.CloneDrivers);
             driverLibrary.PushDriverSource(AppFolder.JoinPath("User Drivers"));
 
             string? inputFile = commandOptions.SolutionPath;
 
-            // A solution from the command line opens only once licensed, and its folder becomes an
-            // extra driver source.
+            // A solution from the command line opens only once licensed; its devices container adds
+            // its folder as a driver source while it loads.
             if (LicenceActivated && inputFile != null)
             {
                 var archive = new SolutionArchive(inputFile);
                 solution_ = archive.Load(Options);
                 if (solution_ != null)
                 {
-                    driverLibrary.PushDriverSource(Path.GetDirectoryName(inputFile));
                     solution_.PropertyChanged += Solution_PropertyChanged;
 
                     dashboardOpen_ = false;

@@ -1,5 +1,4 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
-using BelroTra.IRCapture.Localization;
 using BelroTra.ViewModels;
 using BelroTra.ViewModels.Controllers;
 using BelroTra.ViewModels.MetaCompiler;

@@ -3,7 +3,6 @@ using System.Buffers.Text;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using BelroTra.ViewModels.Esm;
 
 namespace BelroTra.Models;
 

@@ -286,7 +286,7 @@ namespace BelroTra.Models
     // string?
 
     [return: NotNullIfNotNull("defaultValue")]
-    public string? DefineAttributeSetDefault(XName name, string? defaultValue, bool emptyIsNull = true) {
+    public string? DefineAttributeSetDefault(XName name, string? defaultValue = null, bool emptyIsNull = true) {
       // With emptyIsNull set, an empty default counts as null, so a null default is stored as an
       // empty detached attribute and null is returned.
       defaultValue = NormalizeStringValue(defaultValue, emptyIsNull);

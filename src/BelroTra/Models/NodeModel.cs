@@ -45,7 +45,7 @@ namespace BelroTra.Models
 
         public bool HasChildElements => Element.HasElements;
 
-        XElement IXmlElement.GetElement()
+        public XElement GetElement()
         {
             return Element;
         }

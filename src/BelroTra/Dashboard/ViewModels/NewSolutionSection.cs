@@ -25,10 +25,10 @@ namespace BelroTra.Dashboard.ViewModels
 				return;
 
 			var archive = new SolutionArchive(this.Location, this.SolutionName);
-            ControllerDesc selectedController = ControllerBlueprint.Selector.Descriptor;
+            ControllerDesc selectedController = ControllerBlueprint.GetControllerDesc();
             var solution = SolutionDocument.Create(archive, this.MVM.Options, selectedController, this.SolutionName);
 
-			archive.Save(solution, forceSave: true);
+			archive.Save(solution, createNewSolution: true);
 
 			// With no open solution, the new one is loaded here. Otherwise it is released and
 			// opened in a separate instance.

@@ -509,7 +509,7 @@ internal class ControlRotaryButton : RotaryButtonBase
             return;
         }
 
-        PropertyListener listener = PropertyListener.CreateForProperty(this, property);
+        IPropertyProxy listener = PropertyListener.CreateForProperty(this, property);
         var handlers = listener.EventHandlerSection.EventHandlers;
 
         if (handlers.Count < 1)

@@ -1,6 +1,5 @@
 using System.Windows.Media;
 using System.Xml.Linq;
-using BelroTra.DNA;
 using BelroTra.Models;
 using BelroTra.ViewModels.Scripting;
 using BelroTra.ViewModels.Theming;

@@ -162,9 +162,9 @@ class HalfSpinButton : SingleStateButton {
       // The Range error is added only on the change from no message to a message, and removed only
       // on the change back, so each error counts once.
       if (oldValue is null)
-        AddError(StatusLevel.Error, NodeStatusLevel.Range);
+        AddError(StatusLevel.Error);
       if (rangeErrorMessage_ is null)
-        RemoveError(StatusLevel.Error, NodeStatusLevel.Range);
+        RemoveError(StatusLevel.Error);
       RaisePropertyChanged();
     }
   }

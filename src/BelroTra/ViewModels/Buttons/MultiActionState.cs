@@ -24,7 +24,7 @@ class MultiActionState : NodeBase, IButtonState {
   }
 
   public static MultiActionState Create(MultiActionButton parent, NodeModel parentModel, XElement element) {
-    string state = element.GetAttributeValue(NameXName);
+    string state = ModelBase.GetAttributeValue(element, NameXName);
     // An element without a Name yields no state, and the caller skips it.
     return state is null ? null : new MultiActionState(parent, parentModel, new NodeModel(MyXName, element), state);
   }
@@ -96,9 +96,9 @@ class MultiActionState : NodeBase, IButtonState {
       // The State warning is added and removed only when the message changes between null and
       // non-null, so it is never counted twice.
       if (value != null && oldValue is null)
-        AddError(StatusLevel.Warning, NodeStatusLevel.State);
+        AddError(StatusLevel.Warning);
       else if (value is null && oldValue != null)
-        RemoveError(StatusLevel.Warning, NodeStatusLevel.State);
+        RemoveError(StatusLevel.Warning);
       RaisePropertyChanged();
     }
   }

@@ -49,9 +49,9 @@ class MultiLevelState : NodeBase, IButtonState {
       string oldValue = warningMessage_;
       warningMessage_ = value;
       if (value != null && oldValue is null)
-        AddError(StatusLevel.Warning, NodeStatusLevel.State);
+        AddError(StatusLevel.Warning);
       else if (value is null && oldValue != null)
-        RemoveError(StatusLevel.Warning, NodeStatusLevel.State);
+        RemoveError(StatusLevel.Warning);
       RaisePropertyChanged();
     }
   }

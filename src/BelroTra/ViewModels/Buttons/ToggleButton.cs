@@ -51,7 +51,7 @@ internal class ToggleButton : MultipleStateButton
 		// Entries read from the attribute start as included but invalid until the style's state
 		// names arrive through ResetStates. With "A| |B", trimming and dropping empties leave two
 		// states, A and B.
-		var includedStatesAttribute = model.DefineAttributeSetDefault(IncludedStatesXName, null, setIfDefault: true);
+		var includedStatesAttribute = model.DefineAttributeSetDefault(IncludedStatesXName, null, emptyIsNull: true);
 		if (includedStatesAttribute is not null)
 		{
 			var includedStates = includedStatesAttribute.Split(
@@ -132,7 +132,7 @@ internal class ToggleButton : MultipleStateButton
 			return;
 
 		// The index of the active state plus one, wrapping to 0 past the end.
-		int activeIndex = GetActiveState(out _);
+		GetActiveState(out int activeIndex);
 
 		if (++activeIndex == states_.Count)
 			activeIndex = 0;
@@ -284,11 +284,11 @@ internal class ToggleButton : MultipleStateButton
 				eventHandler => state == eventHandler.Name);
 
 			if (eventHandler != null)
-				Solution!.BringToFront(eventHandler, requestInit: false);
+				Solution!.BringToFront(eventHandler, updateDocumentHstory: false);
 		}
 		else
 		{
-			Solution!.BringToFront(propertyProxy, requestInit: false);
+			Solution!.BringToFront(propertyProxy, updateDocumentHstory: false);
 		}
 	}
 }

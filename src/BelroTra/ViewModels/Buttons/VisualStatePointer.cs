@@ -26,7 +26,7 @@ internal sealed class VisualStatePointer : VisualStatePointerBase
 		buttonModel_ = buttonModel;
 		// null is stored as the default so a missing name reads back as null rather than as an
 		// empty string.
-		visualStateName_ = buttonModel.DefineAttributeSetDefault(VisualStateXName, null, setIfDefault: true);
+		visualStateName_ = buttonModel.DefineAttributeSetDefault(VisualStateXName, null, emptyIsNull: true);
 
 		autoUpdate_ = buttonModel.DefineAttributeSetDefault(AutoUpdateXName, true);
 		visualStates_ = [];

@@ -34,7 +34,7 @@ namespace BelroTra.ViewModels.ControlNodes
       }
 
       public static explicit operator double(PropertyValue value) => value.AsRangeValue;
-      public static explicit operator PropertyValue(double d) => new(d);
+      public static implicit operator PropertyValue(double d) => new(d);
 
       public bool IsState => ValueType == PrototypeType.State;
 
@@ -52,7 +52,7 @@ namespace BelroTra.ViewModels.ControlNodes
       }
 
       public static explicit operator string?(PropertyValue value) => value.AsState;
-      public static explicit operator PropertyValue(string s) => new(s);
+      public static implicit operator PropertyValue(string s) => new(s);
 
       /// <summary>
       /// Takes the prototype's default; only range and state prototypes are supported.

@@ -48,7 +48,7 @@ internal class ControllerContainer :
         {
             ControllerFamily.KD => new KDController(this, Model, descriptor, element),
             ControllerFamily.KC => new KCController(this, Model, descriptor, element),
-            ControllerFamily.KCS => new KCSController(this, Model, descriptor, element),
+            ControllerFamily.KCS => (ControllerDocument)new KCSController(this, Model, descriptor, element),
             _ => throw new NotSupportedException(),
         };
         return controller;

@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using System.Xml.Linq;
-using BelroTra.InterOp;
-using BelroTra.InterOp.Interfaces;
 using BelroTra.ViewModels.ControlNodes;
 using BelroTra.ViewModels.Controllers.Modules;
 using BelroTra.ViewModels.Scripting;

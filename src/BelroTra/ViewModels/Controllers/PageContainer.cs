@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 
 using BelroTra.Models;
-using BelroTra.Utilities;
 using BelroTra.ViewModels.TreeStructure;
 
 namespace BelroTra.ViewModels.Controllers;

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Xml.Linq;
 
 using BelroTra.Models;
-using BelroTra.Utilities;
 using BelroTra.ViewModels.Buttons;
 using BelroTra.ViewModels.TreeStructure;
 using BelroTra.ViewModels.Scripting;

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using BelroTra.ViewModels.ControlNodes;
-using BelroTra.ViewModels.Logic.Variables;
 using BelroTra.ViewModels.Scripting;
 using BelroTra.ViewModels.TreeStructure;
 

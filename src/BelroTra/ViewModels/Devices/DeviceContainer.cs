@@ -6,11 +6,9 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Scripting.DeviceDrivers;
 using Scripting.Utilities;
-using WpfFramework.Application;
 using WpfFramework.Mvvm;
 using WpfFramework.Mvvm.Collections;
 using WpfFramework.Utilities;
-using WpfFramework.Utilities.Xml;
 
 namespace BelroTra.ViewModels.Devices
 {
@@ -113,7 +111,7 @@ namespace BelroTra.ViewModels.Devices
             return DeviceDocument.Create(this, Model, element);
         }
 
-        public DeviceDocument CreateChild(string name, Scripting.DeviceDrivers.DeviceKey model)
+        public DeviceDocument CreateChild(string name, DeviceKey model)
         {
             var device = DeviceDocument.Create(this, Model, name, model);
             AddChild(device);
@@ -209,7 +207,7 @@ namespace BelroTra.ViewModels.Devices
 
         private void App_StaticActivated(object sender, ActivateEventArgs e)
         {
-            if (e.Action == ActivateAction.FileBrowseDriver)
+            if (e.Action == ActivateAction.Activated)
                 CheckDriversForUpdates();
         }
 

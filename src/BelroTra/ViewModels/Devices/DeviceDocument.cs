@@ -72,7 +72,7 @@ namespace BelroTra.ViewModels.Devices
         {
             // A missing Model attribute still builds a key; what a null model resolves to is left
             // to the library.
-            string? model = element.GetAttributeValue(ModelXName);
+            string? model = ModelBase.GetAttributeValue(element, ModelXName);
             var deviceKey = new DeviceKey(model, port);
             return DeviceDriverLibrary.Instance.GetDeviceDriver(deviceKey);
         }
@@ -99,7 +99,7 @@ namespace BelroTra.ViewModels.Devices
 
             elements_ = elements.ToImmutableArray();
 
-            Model.DefineAttribute(ModelXName, driver.Description.Name, @public: true);
+            Model.DefineAttribute(ModelXName, driver.Description.Name);
             
             // The port is written as a short text that Create(XElement) reads back; "IR" stands
             // for infrared.
@@ -110,7 +110,7 @@ namespace BelroTra.ViewModels.Devices
                                              PhysicalPort.Ethernet => EthernetPort,
                                              PhysicalPort.InfraRed => InfraRedPort,
                                              _ => throw new InvalidOperationException()
-                                         }, @public: true);
+                                         });
         }
 
         public DeviceDriver Driver { get; }

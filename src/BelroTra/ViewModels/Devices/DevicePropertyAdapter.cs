@@ -52,7 +52,7 @@ namespace BelroTra.ViewModels.Devices
                     return;
 
                 // Values that don't fit the prototype are rejected before any broadcast.
-                if (!Prototype.ValidateValue(value, throwIfNot: false))
+                if (!Prototype.ValidateValue(value))
                     throw new InvalidOperationException();
 
                 // While a broadcast of this property is in progress, a nested set is logged and

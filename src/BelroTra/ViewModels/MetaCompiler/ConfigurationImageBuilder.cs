@@ -35,9 +35,7 @@ class ConfigurationImageBuilder : ImageBuilder
         (objectId, objectData) = BuildSerialRecord(Controller);
         builder.AddContent(objectId, objectData.Span);
         (objectId, objectData) = BuildEthernetRecord(Controller);
-        // The Ethernet record is flagged last even though the timers record follows it, so moving
-        // or reordering these calls changes how the builder closes the index.
-        builder.AddContent(objectId, objectData.Span, last: true);
+        builder.AddContent(objectId, objectData.Span);
         (objectId, objectData) = BuildTimersRecord(Controller);
         builder.AddContent(objectId, objectData.Span);
         image = builder.Finalize();

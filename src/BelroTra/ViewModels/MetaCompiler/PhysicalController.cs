@@ -145,7 +145,7 @@ internal class PhysicalController : NodeBase, IDocumentNode
     
     public bool UpgradeLock { get; private set; }
 
-    public bool CanEnableDFU => Solution.Options.EnableDFU && ControllerDesc.Family is ControllerFamily.SmartMarky or ControllerFamily.SmartMarkyX;
+    public bool CanEnableDFU => Solution.Options.EnableDFU && ControllerDesc.Family is ControllerFamily.KC or ControllerFamily.KCS;
 
     public int MacAddressSeed
     {

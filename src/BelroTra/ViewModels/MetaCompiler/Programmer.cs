@@ -6,20 +6,11 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using CommunityToolkit.HighPerformance;
 using global::Scripting.DeviceDrivers;
-using global::Scripting.GraphTheory;
-using global::Scripting.Manifest;
 using Microsoft.Extensions.ObjectPool;
-using BelroTra.Exceptions;
 using BelroTra.ViewModels.ControlNodes;
 using BelroTra.ViewModels.Devices;
-using BelroTra.ViewModels.Logic;
-using BelroTra.ViewModels.Logic.Ports;
-using BelroTra.ViewModels.Logic.Variables;
-using BelroTra.ViewModels.Macros;
-using BelroTra.ViewModels.Projects;
 using BelroTra.ViewModels.Scripting;
 using BelroTra.ViewModels.TreeStructure;
-using BelroTra.ViewModels.UserInterface;
 using RestSharp;
 
 namespace BelroTra.ViewModels.MetaCompiler

@@ -48,7 +48,7 @@ namespace BelroTra.ViewModels.MetaCompiler
             CopyTo(ToRgb888(visualState.Background.AltARGB), span.Slice(4, 3));
 
             // With no flashing, bytes 8–11 stay zero.
-            if (visualState.FlashMode != FlashMode.NoFlash)
+            if (visualState.FlashMode != FlashMode.None)
             {
                 span[8] = visualState.FlashMode switch
                 {

@@ -30,7 +30,7 @@ internal class EventHandlerDocument : NodeBase, ISupportNameEx
     {
         Model.Node = this;
         Model.ParentModel = parentModel;
-        Model.DefineAttribute(EventXName, name, deferred: true);
+        Model.DefineAttribute(EventXName, name);
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ internal class StyleLibrary : NodeBase, IEditorNode
         {
             ThemeOrModelChanged();
         }
-        else if (e.ChangeType is AsyncChangeType.ThemeCollectionCleared or AsyncChangeType.ItemRemoved)
+        else if (e.ChangeType is AsyncChangeType.ItemRemoved)
         {
             // The theme is gone, so the library keeps its local contents but can no longer match
             // or update a theme.

@@ -138,7 +138,7 @@ namespace BelroTra.ViewModels.Theming
         {
             switch (e.Action)
             {
-                case ActivateAction.Window:
+                case ActivateAction.Activated:
                     string folderPath = UserTheme.GetFolderPath();
                     try
                     {

@@ -1,12 +1,11 @@
 namespace BelroTra.ViewModels.Theming;
 using Models;
-using Mvvm;
+using WpfFramework.Mvvm;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Media;
 using System.Xml.Linq;
 using TreeStructure;
 using WpfFramework.Controls.Types;
-using WpfFramework.Extensions.System;
 using WpfFramework.Utilities;
 
 /// <summary>
@@ -60,7 +59,7 @@ internal sealed class VisualState : NodeBase, ISupportRename
         this.CanEdit = true;
 
         this.liveName_ = this.name_ = Model.DefineAttribute(StateXName, name, true);
-        var fontName = model.DefineAttributeSetDefault(FontXName, canBeNull: true);
+        var fontName = model.DefineAttributeSetDefault(FontXName, emptyIsNull: true);
         // A missing Font attribute means the state follows the library's default font.
         // OnDefaultFontChanged then keeps it in step.
         this.liveFont_ = this.font_ = (fontName is null) ? StyleLibrary.Font : StyleLibrary.SearchOperatonalFonts(fontName);
@@ -79,12 +78,12 @@ internal sealed class VisualState : NodeBase, ISupportRename
             Foreground.SetAltEnabled();
         }
 
-        this.liveLabel_ = this.label_ = model.DefineAttributeSetDefault(LabelXName, canBeNull: true);
-        this.liveSubLabel_ = this.subLabel_ = model.DefineAttributeSetDefault(SubLabelXName, canBeNull: true);
+        this.liveLabel_ = this.label_ = model.DefineAttributeSetDefault(LabelXName, emptyIsNull: true);
+        this.liveSubLabel_ = this.subLabel_ = model.DefineAttributeSetDefault(SubLabelXName, emptyIsNull: true);
 
         // An absent or unparsable FlashMode attribute becomes None, which also means flashing is
         // off.
-        if (!Enum.TryParse(model.DefineAttributeSetDefault(FlashModeXName, canBeNull: true), out this.flashMode_))
+        if (!Enum.TryParse(model.DefineAttributeSetDefault(FlashModeXName, emptyIsNull: true), out this.flashMode_))
         {
             this.flashMode_ = FlashMode.None;
         }
@@ -111,7 +110,7 @@ internal sealed class VisualState : NodeBase, ISupportRename
         this.CanEdit = true;
 
         this.liveName_ = this.name_ = Model.DefineAttribute(StateXName, name, true);
-        model.DefineAttributeSetDefault(FontXName, canBeNull: true);
+        model.DefineAttributeSetDefault(FontXName, emptyIsNull: true);
         // The committed font is set before the live font so the two already match. That way
         // SetLiveFont does not raise HasDeferredUpdates, which would throw because the state is
         // not yet loaded.
@@ -123,14 +122,14 @@ internal sealed class VisualState : NodeBase, ISupportRename
 
         this.altColorsEnabled_ = source.altColorsEnabled_;
 
-        model.DefineAttributeSetDefault(LabelXName, canBeNull: true);
+        model.DefineAttributeSetDefault(LabelXName, emptyIsNull: true);
         // SetLabel returns the value it stored, so the live label equals the committed one and no
         // deferred update is flagged.
         this.LiveLabel = SetLabel(source.Label);
-        model.DefineAttributeSetDefault(SubLabelXName, canBeNull: true);
+        model.DefineAttributeSetDefault(SubLabelXName, emptyIsNull: true);
         this.LiveSubLabel = SetSubLabel(source.SubLabel);
 
-        model.DefineAttributeSetDefault(FlashModeXName, canBeNull: true);
+        model.DefineAttributeSetDefault(FlashModeXName, emptyIsNull: true);
         ((ModelBase)model).DefineAttributeSetDefault(FlashPeriodXName, 0, null);
         ((ModelBase)model).DefineAttributeSetDefault(FlashDurationXName, 0, null);
         // Committed flash values are assigned alongside the live ones so nothing counts as pending
@@ -267,7 +266,7 @@ internal sealed class VisualState : NodeBase, ISupportRename
         RaisePropertyChanged(nameof(ExtendedName));
         // Other nodes are told of the rename with both the new and the old name, so references by
         // the old name can be updated.
-        _ = Solution.OnNodeBroadcast(this, BroadcastOperation.Rename, new BroadcastRenameArgs(value, oldName));
+        Solution.OnNodeBroadcast(this, BroadcastOperation.Rename, new BroadcastRenameArgs(value, oldName));
     }
 
     private string liveName_;

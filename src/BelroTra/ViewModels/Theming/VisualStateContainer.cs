@@ -23,17 +23,17 @@ internal class VisualStateContainer : ContainerNode<VisualState>
     {
         switch (defaultVisualStateMode)
         {
-        case DefaultVisualStateMode.Typical:
+        case DefaultVisualStateMode.Normal:
             // Seeding a default state onto an element that already has content would duplicate the
             // stored states, so the seeded modes require a new element.
             if (!Model.IsNewElement)
             {
                 throw new InvalidOperationException();
             }
-            // Typical mode copies the solution's default visual state into a single state named
+            // Normal mode copies the solution's default visual state into a single state named
             // "Base".
             var visualState = new VisualState(this, Model, "Base", ButtonStyleFactory.GetDefaultVisualState(Solution));
-            AddChildren(visualState);
+            AddChildren([visualState]);
             break;
         case DefaultVisualStateMode.Blank:
             if (!Model.IsNewElement)
@@ -46,7 +46,7 @@ internal class VisualStateContainer : ContainerNode<VisualState>
                 Label = "Button",
                 SubLabel = null,
             };
-            AddChildren(blankVisualState);
+            AddChildren([blankVisualState]);
             break;
         default:
             // Elements whose name is not a visual state yield null from Create and are skipped.
@@ -187,7 +187,7 @@ internal class VisualStateContainer : ContainerNode<VisualState>
     /// <inheritdoc/>
     protected override Task<VisualState> CreateAsync() => Task.FromResult(Create());
 
-    public VisualState CreateBlankChild(string name, string label, string subLabel)
+    public VisualState CreateBlankChild(string name, string label = ButtonStyleFactory.DefaultLabel, string subLabel = ButtonStyleFactory.DefaultSubLabel)
     {
         VisualState blank = new(this, Model, name)
         {
@@ -206,7 +206,7 @@ internal class VisualStateContainer : ContainerNode<VisualState>
         return child;
     }
 
-    public VisualState CreateChild(string name, VisualState template, string label, string subLabel)
+    public VisualState CreateChild(string name, VisualState template, string label, string subLabel = ButtonStyleFactory.DefaultSubLabel)
     {
         VisualState child = new(this, Model, name, template) { Label = label, SubLabel = subLabel };
         AddChild(child);

@@ -3,7 +3,7 @@ using WpfFramework.Mvvm;
 
 namespace BelroTra.ViewModels.TreeStructure;
 
-internal interface ISupportNullSelectionList<out T>
+internal interface ISupportNullSelectionList<T>
     where T : class, INode
 {
     /// <summary>

@@ -161,7 +161,7 @@ internal abstract class NodeBase : ObservableObject, INode, INodeErrorAPI
         // This should protect against collection modified exceptions while we enumerate the children
         using var broadcastLock = solution.GetNodeBroadcastLock();
 
-        if (operation == LoadOperation.LoadNew || operation == LoadOperation.LoadExisting)
+        if (operation == LoadOperation.Load || operation == LoadOperation.LoadExisting)
         {
             // Reloading a node that is not fully unloaded throws, so a node can be in at most one
             // solution at a time.
@@ -188,7 +188,7 @@ internal abstract class NodeBase : ObservableObject, INode, INodeErrorAPI
 
             if (operation == LoadOperation.LoadExisting)
             {
-                // Wrapped LoadNew gets their events raised by child objects. It needs to happen after it's fully loaded.
+                // Wrapped Load gets their events raised by child objects. It needs to happen after it's fully loaded.
                 // Child objects like ProjectItem can get their events raised in OnLoaded.
                 solution.OnNodeBroadcast(this, BroadcastOperation.Add, BroadcastArgs.Empty);
             }

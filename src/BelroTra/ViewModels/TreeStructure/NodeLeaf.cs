@@ -39,7 +39,7 @@ internal abstract class NodeLeaf : ObservableObject
 	}
 
 	/// <summary>
-	/// LoadNew and LoadExisting both require Unloaded; Unload requires Loaded and the same solution
+	/// Load and LoadExisting both require Unloaded; Unload requires Loaded and the same solution
 	/// it was loaded with, otherwise it throws. The state is set before each hook, so OnLoading and
 	/// OnUnloading see the transitional state.
 	/// </summary>
@@ -47,7 +47,7 @@ internal abstract class NodeLeaf : ObservableObject
 	{
 		switch (operation)
 		{
-		case LoadOperation.LoadNew:
+		case LoadOperation.Load:
 		case LoadOperation.LoadExisting:
 			if (LoadState != LoadState.Unloaded)
 			{

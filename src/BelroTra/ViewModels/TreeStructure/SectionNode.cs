@@ -175,7 +175,7 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 	{
 		switch (operation)
 		{
-		case LoadOperation.LoadNew:
+		case LoadOperation.Load:
 		case LoadOperation.LoadExisting:
 			if (LoadState != LoadState.Unloaded)
 			{
@@ -202,7 +202,7 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 			}
 			LoadState = LoadState.Loaded;
 			OnLoaded(solution);
-			// Only LoadExisting announces this section as added; a LoadNew subtree raises no Add
+			// Only LoadExisting announces this section as added; a Load subtree raises no Add
 			// broadcast here.
 			if (operation == LoadOperation.LoadExisting)
 			{
@@ -583,7 +583,6 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 		{
 			child.OnLoad(solution, LoadOperation.LoadExisting);
 		}
-		NullableModel?.AddChild(child);
 		// A section whose selection is already initialised but empty takes its first new child as
 		// the selection.
 		if (SelectedChildInitialized && SelectedChildInternal == null)

@@ -9,9 +9,7 @@ namespace BelroTra.Views.Components
     using System.Windows.Input;
     using BelroTra.ViewModels;
     using BelroTra.ViewModels.TreeStructure;
-    using WpfFramework.Attachments;
     using WpfFramework.Controls;
-    using WpfFramework.Windows;
 
     /// <summary>
     /// Button that brings TargetNode to the front on click and mirrors the node's IsSelected and

@@ -49,14 +49,14 @@ namespace BelroTra.ViewModels.Controllers.Modules
             PortNumber = portNumber;
 
             // Mode
-            String? mode = Model.DefineAttribute(ModeXName, InputMode, removeDefault: true);
+            String? mode = Model.DefineAttributeSetDefault(ModeXName, InputMode);
             // Any stored value other than exactly "Output" reads as Input.
             mode_ = mode != null && mode.Equals(OutputMode, StringComparison.Ordinal) ?
                 IOPortMode.Output :
                 IOPortMode.Input;
 
             // DefaultLevel
-            String? level = Model.DefineAttribute(DefaultLevelXName, LowLevel, removeDefault: true);
+            String? level = Model.DefineAttributeSetDefault(DefaultLevelXName, LowLevel);
             // Any stored value other than exactly "High" reads as Low.
             defaultLevel_ = level != null && level.Equals(HighLevel, StringComparison.Ordinal) ?
                 IOPortLevel.High :

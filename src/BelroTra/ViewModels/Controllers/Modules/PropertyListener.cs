@@ -20,7 +20,7 @@ namespace BelroTra.ViewModels.Controllers.Modules
         }
 
         public PropertyListener(PropertyListenerContainer parent, NodeModel parentModel, IProperty property)
-            : base(new NodeModel(MyXName), parent)
+            : base(new NodeModel(MyXName), parent, MyXName.LocalName)
         {
             Model.InitAndConnect(this, parentModel);
 
@@ -35,7 +35,7 @@ namespace BelroTra.ViewModels.Controllers.Modules
         }
 
         public PropertyListener(PropertyListenerContainer parent, NodeModel parentModel, XElement element)
-            : base(new NodeModel(MyXName, element), parent)
+            : base(new NodeModel(MyXName, element), parent, MyXName.LocalName)
         {
             Model.InitAndConnect(this, parentModel);
             PropertyPointer = new PropertyPointer(this, Model, PropertyUpdated, PropertyRenamed)

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Scripting.BaseScript;
 using Scripting.Controllers;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using BelroTra.Models;
-using BelroTra.Services;
 using BelroTra.ViewModels;
 using BelroTra.ViewModels.ControlNodes;
 using BelroTra.ViewModels.Devices;
@@ -57,7 +55,7 @@ namespace BelroTra.ViewModels.Controllers.Modules
 
         #region Data Transfer
         
-        public ControllerDocument ParentController => GetAncestor<ControllerDocument>();
+        public ControllerDocument ParentController => this.GetAncestor<ControllerDocument>();
 
         public override bool UserCanDelete => false;
 
@@ -807,7 +805,7 @@ namespace BelroTra.ViewModels.Controllers.Modules
 
                 switch (ParentController.ControllerDesc.Family)
                 {
-                    case ControllerFamily.SCB:
+                    case ControllerFamily.KC:
                         if (Port <= 4)
                         {
                             return modeList_ = StandardPortModes;

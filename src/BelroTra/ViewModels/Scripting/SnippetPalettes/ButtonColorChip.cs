@@ -1,5 +1,7 @@
 using BelroTra.ViewModels.Controllers;
 using BelroTra.ViewModels.Theming;
+using MediaColor = System.Windows.Media.Color;
+using MediaColors = System.Windows.Media.Colors;
 
 namespace BelroTra.ViewModels.Scripting.SnippetPalettes;
 

@@ -98,9 +98,9 @@ internal sealed class ControllerPalette : SnippetPalette
 
         // The local ControllerGroup must come after the counted groups, or LocalController would
         // hide and show it too; only this group receives the caller's getAvailable.
-        groupList.Add(PropertiesGroup = new ControllerGroup(this, controller, local: true, getAvailable));
+        groupList.Add(PropertiesGroup = new ControllerGroup(this, controller, propertiesNotActions: true, getAvailable));
         // The non-local group never offers "get", whatever the caller asked for.
-        groupList.Add(new ControllerGroup(this, controller, local: false, getAvailable: false));
+        groupList.Add(new ControllerGroup(this, controller, propertiesNotActions: false, getAvailable: false));
 
         localOnlyGroupCount_ = localOnlyGroupCount;
     }

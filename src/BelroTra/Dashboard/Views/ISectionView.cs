@@ -1,0 +1,8 @@
+namespace BelroTra.Dashboard.Views;
+
+/// <summary>
+/// Marks the views that show a dashboard section.
+/// </summary>
+internal interface ISectionView
+{
+}
