@@ -1220,19 +1220,14 @@ namespace Scripting.Compiler
 
                 int level = 0;
 
-                // level counts two '-' and then two ']', so the block comment ends only at the
-                // exact sequence "--]]"; reaching the end of input also ends it.
+                // level counts consecutive ']', so the block comment ends at the first "]]", as in
+                // Lua (the usual "--]]" ends there too); reaching the end of input also ends it.
                 while ((rawC = Reader.Read()) != -1)
                 {
-                    if (level < 2)
-                        level = rawC == '-' ? level + 1 : 0;
-                    else
-                    {
-                        level = rawC == ']' ? level + 1 : 0;
+                    level = rawC == ']' ? level + 1 : 0;
 
-                        if (level == 4)
-                            break;
-                    }
+                    if (level == 2)
+                        break;
                 }
             }
             else

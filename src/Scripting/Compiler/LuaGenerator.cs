@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Scripting.Utilities;
 
@@ -48,7 +49,8 @@ internal static class LuaGenerator {
   public static StringBuilder AppendSetPropertySnippet(this StringBuilder builder,
       string node, string property, double value, string flags) {
     // Node, property and state are inserted between quotes as given, so a value containing a
-    // double quote or backslash yields a broken Lua string literal.
+    // double quote or backslash yields a broken Lua string literal. Numbers are written with a
+    // decimal point whatever the culture, since a comma would split the argument.
     builder.Append("set_property")
         .Append("(\"")
         .Append(node)
@@ -56,7 +58,7 @@ internal static class LuaGenerator {
         .Append("\"")
         .Append(property)
         .Append("\", ")
-        .Append(value);
+        .Append(value.ToString(CultureInfo.InvariantCulture));
     // The flags argument is left out entirely when null or empty, so the call has three arguments
     // rather than an empty fourth string.
     if (flags is not null && flags.Length > 0)
@@ -117,7 +119,7 @@ internal static class LuaGenerator {
         .Append("\"")
         .Append(property)
         .Append("\", ")
-        .Append(value);
+        .Append(value.ToString(CultureInfo.InvariantCulture));
     builder.Append(")\n");
     return builder;
   }
