@@ -8,12 +8,7 @@ using System.Windows.Threading;
 using System.Xml.Serialization;
 using BelroTra.ViewModels;
 using BelroTra.ViewModels.TreeStructure;
-using BelroTra.Views.Base;
 using BelroTra.Views.ControlTypes;
-using BelroTra.Views.Solutions;
-using BelroTra.Views.Solutions.Devices.Editors;
-using BelroTra.Views.Solutions.Devices.Registers;
-using BelroTra.Views.Solutions.Editors;
 using WpfFramework.Controls;
 using WpfFramework.Mvvm;
 

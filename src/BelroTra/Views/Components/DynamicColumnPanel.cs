@@ -3,7 +3,6 @@ namespace BelroTra.Views.Components
     using System;
     using System.Windows;
     using System.Windows.Controls;
-    using WinEx = WpfFramework.Windows;
 
     /// <summary>
     /// Wrap panel that splits its width into equal columns: at least one, at most MaxColumns, each

@@ -6,7 +6,6 @@ namespace BelroTra.Views.Components
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
     using System.Windows.Threading;
-    using WinEx = WpfFramework.Windows;
 
     /// <summary>
     /// Button whose click fires only after a long enough hold: progress rises by one per 100 ms
