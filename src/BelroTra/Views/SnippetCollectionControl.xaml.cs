@@ -2,20 +2,13 @@ using System.Text.RegularExpressions;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Forms;
-using BelroTra.Scripting;
 using BelroTra.ViewModels.Buttons;
 using BelroTra.ViewModels.Controllers.Modules;
-using BelroTra.ViewModels.Controllers.Modules.Device;
 using BelroTra.ViewModels.Devices;
-using BelroTra.ViewModels.Devices.Registers;
 using BelroTra.ViewModels.MetaCompiler;
 using BelroTra.ViewModels.Scripting;
-using BelroTra.ViewModels.Solutions;
 using BelroTra.ViewModels.TreeStructure;
 using BelroTra.Views.Lua;
-using BelroTra.Views.Solutions.Devices.Registers;
-using BelroTra.Views.Solutions.MetaCompiler;
 using WpfFramework.Controls;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -74,9 +67,10 @@ namespace BelroTra.Views
             // other senders are ignored and stay unhandled.
             if (sender is not FrameworkContentElement element) return;
             if (element.DataContext is not SnippetChip chip) return;
-            // Clicking a chip and selecting it in the tree both do the same thing: they set the
-            // palette's SelectedChip through the chip's group.
+            // Clicking a chip selects it, as selecting it in the tree does, and sends its Lua up
+            // to the ChipElement that holds the ScriptEditor.
             chip.Group.Palette.SelectedChip = chip;
+            element.RaiseEvent(new ChipClickEventArgs(ChipClickEvent, chip.GetLuaSnippet()));
         }
 
         private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
