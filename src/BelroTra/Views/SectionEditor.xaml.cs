@@ -6,7 +6,6 @@ using BelroTra.ViewModels.Devices;
 using BelroTra.ViewModels.MetaCompiler;
 using BelroTra.ViewModels.TreeStructure;
 using BelroTra.Views.ControlTypes;
-using BelroTra.Views.Solutions;
 using WpfFramework.Controls;
 using WpfFramework.Mvvm;
 
@@ -16,7 +15,7 @@ namespace BelroTra.Views
     internal partial class SectionEditor : UserControlEx, IViewModelView
     {
         // One editor serves both DeviceContainer and Programmer view models. The Add button casts
-        // the context to IContainerNode, so both must implement it.
+        // the context to IContainerNode, so it is shown only for one; Programmer is not.
         public SectionEditor()
         {
             InitializeComponent();

@@ -1,17 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
 using WpfFramework.Mvvm;
-using BelroTra.ViewModels.Devices.Configs;
 using BelroTra.ViewModels.Devices;
 using BelroTra.ViewModels.TreeStructure;
-using BelroTra.Scripting.DeviceDrivers;
-using BelroTra.Views.Solutions;
-using BelroTra.ViewModels.Solutions;
+using Scripting.DeviceDrivers;
 using System.Diagnostics;
 using BelroTra.ViewModels.Controllers.Modules;
 using BelroTra.ViewModels;
 using BelroTra.ViewModels.Controllers;
-using BelroTra.ViewModels.Controllers.Modules.Device;
 using BelroTra.Views.ControlTypes;
 using WpfFramework.Controls;
 

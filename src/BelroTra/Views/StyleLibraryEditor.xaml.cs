@@ -1,4 +1,5 @@
 using BelroTra.ViewModels.Theming;
+using VisualState = BelroTra.ViewModels.Theming.VisualState;
 using BelroTra.Views.ControlTypes;
 using BelroTra.Views.Forms;
 using System.Windows;

@@ -1,6 +1,5 @@
 using BelroTra.Models;
 using BelroTra.ViewModels.Controllers.Modules;
-using BelroTra.ViewModels.Utility;
 using BelroTra.Views.ControlTypes;
 using System.Windows;
 using WpfFramework.Controls;

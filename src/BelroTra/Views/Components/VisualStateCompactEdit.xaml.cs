@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using BelroTra.ViewModels.Theming;
+using VisualState = BelroTra.ViewModels.Theming.VisualState;
 using WpfFramework.Controls;
 
 namespace BelroTra.Views.Components {
