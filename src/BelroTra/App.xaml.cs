@@ -51,6 +51,9 @@ namespace BelroTra
             AppLog.Append("Application started");
             AppLog.ClearReportFlag();
 
+            // The Lua compiler is an outside program; without it every script compile fails.
+            Scripting.Compiler.LuaCompiler.Path = FindLuaCompiler();
+
             // Startup state is taken from the foreground window, because OnActivated may not fire
             // before the window shows.
             isActivated_ = GetIsApplicationActive();
@@ -60,6 +63,21 @@ namespace BelroTra
                 DataContext = new MainViewModel()
             };
             mw.Show();
+        }
+
+        /// <summary>
+        /// The first luac (luac.exe, luac5.x) found on the PATH, or null when there is none.
+        /// </summary>
+        private static string? FindLuaCompiler()
+        {
+            var names = new[] { "luac", "luac5.4", "luac5.3", "luac5.2", "luac5.1" };
+            var folders = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
+            var path = folders.SelectMany(folder => names.SelectMany(name => new[] { Path.Join(folder, name + ".exe"), Path.Join(folder, name) })).FirstOrDefault(File.Exists);
+            if (path == null)
+            {
+                AppLog.Append("Lua compiler (luac) not found on the PATH");
+            }
+            return path;
         }
 
         protected override void OnExit(ExitEventArgs e)

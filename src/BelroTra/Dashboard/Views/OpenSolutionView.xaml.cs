@@ -4,9 +4,7 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using BelroTra.Dashboard.ViewModels;
 using BelroTra.ViewModels;
 using BelroTra.ViewModels.Controllers;
-using BelroTra.Utilities;
 using U = WpfFramework.Utilities;
-using WpfFramework.CommonDialogs;
 using WpfFramework.Controls;
 using WpfFramework.Mvvm;
 
