@@ -19,7 +19,8 @@ internal class ControllerDocument :
     ComponentBase,
     IControlNode,
     IHaveEventHandlers,
-    IFocusNode
+    IFocusNode,
+    IEditorNode
 {
     private const string MyDefaultName = "Unnamed";
 

@@ -268,6 +268,10 @@ namespace BelroTra.ViewModels.MetaCompiler
                         var request = new RestRequest(update.HasValue ? $"api/get_controllers/update/{update}" : "api/get_controllers", Method.Get);
                         request.RequestFormat = DataFormat.Xml;
                         var response = await restClient.ExecuteAsync(request, ct);
+                        // RestSharp returns a transport failure (a refused connection) instead of
+                        // throwing it; it is a failure, retried after a delay.
+                        if (response.ErrorException is not null)
+                            throw response.ErrorException;
 
                         if (response.Content is null)
                         {

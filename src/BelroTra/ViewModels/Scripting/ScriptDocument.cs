@@ -801,7 +801,11 @@ namespace BelroTra.ViewModels.Scripting
           // TextDocument property builds the editor document from the raw text and reattaches the
           // segments, so the replacements also shift the error segments through Document_Changed.
           if (analyserErrors_ == null || analyserErrors_.Count == 0)
+          {
             rawDocument_ = RenameRawDocument(rawDocument_);
+            // No editor document raises TextChanged here, so the save is requested directly.
+            Solution!.RequestPreWriteNotification(this);
+          }
           else
             RenameDocument(TextDocument);
         }
@@ -809,6 +813,8 @@ namespace BelroTra.ViewModels.Scripting
           RenameDocument(document_!);
 
         renameOffsets_.Clear();
+        // The bytecode holds the previous names; the next Compile builds it from the renamed text.
+        ResetCompiler();
       }
 
       // Clearing the rename state stops the lookups from mapping the old name to the new one, and

@@ -250,15 +250,12 @@ namespace BelroTra.ViewModels.Scripting
 			foreach(ControllerDocument controller in solution.Controllers)
 			{
 				var palette = new ControllerPalette(this, controller, GetAvailable);
-				palettes_.Add(palette);
+				// The split point moves with each controller palette, so SetLocalController sees
+				// only controller palettes before it and device palettes after it.
+				palettes_.Insert(numberOfControllers_++, palette);
 				if(controller.IsSelected)
 					SetLocalController(controller);
 			}
-			// The split point is fixed only after all controller palettes are added.
-			// SetLocalController in the loop above therefore runs while numberOfControllers_ still
-			// holds its old value, so GetControllerPalettes may not yet see the palette just
-			// added.
-			numberOfControllers_ = palettes_.Count;
 
 			foreach(DeviceDocument device in solution.GetDevices())
 			{

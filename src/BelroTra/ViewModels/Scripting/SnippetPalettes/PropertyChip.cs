@@ -42,7 +42,6 @@ internal class PropertyChip : SnippetChip
         : base(group)
     {
         Source = property;
-        Title = property.Name;
         getAvailable_ = getAvailable;
         var prototype = property.Prototype;
         if (prototype is StatePrototype stateProp)
@@ -106,7 +105,7 @@ internal class PropertyChip : SnippetChip
 
     public IProperty Source { get; }
 
-    public override string Title { get; }
+    public override string Title => Source.Name;
 
     protected override void OnNodeRenamed(INode node, BroadcastRenameArgs args)
     {
@@ -117,13 +116,7 @@ internal class PropertyChip : SnippetChip
             return;
         }
 
-        // Title is fixed at construction, so a rename only refreshes the snippet and raises a
-        // change for the same title.
-        if (args.Name == Title)
-        {
-            return;
-        }
-
+        // Title reads the property's name, which already holds the new name.
         RefreshLuaSnippet();
         RaisePropertyChanged(nameof(Title));
     }
