@@ -238,12 +238,13 @@ namespace BelroTra.Models
                     connectedChildModels_.Insert(modelRemainingStart, model);
                 }
                 modelRemainingStart++;
-                // Detached here and appended again below in the final list order. Example:
-                // children A,B,C with order C,A gives list C,A,B and elements C,A,B.
-                model.Element.Remove();
             }
 
+            // Every element past the ordered prefix is detached and appended again in the final
+            // list order; adding one still attached would add a copy. Example: children A,B,C with
+            // order C,A gives list C,A,B and elements C,A,B.
             foreach (NodeModel model in connectedChildModels_.Skip(modelReviewStart)) {
+                model.Element.Remove();
                 Element.Add(model.Element);
             }
         }
