@@ -5,7 +5,6 @@ namespace BelroTra.Views.Components
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
 
-    using BelroTra.ViewModels.Attachments;
     using BelroTra.ViewModels.Theming;
     using WpfFramework.Controls;
 

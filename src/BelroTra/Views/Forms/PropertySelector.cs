@@ -34,7 +34,7 @@ internal sealed class PropertySelector : ObservableObject
         solution_ = solution;
         pointer_ = pointer;
         // Without a pointer there is no type filter, so every property of a chosen node is listed.
-        filter_ = pointer?.PropertyFilter ?? PrototypeType.None;
+        filter_ = pointer?.PropertyFilter ?? PrototypeType.Undefined;
 
         property_ = null;
 
@@ -109,7 +109,7 @@ internal sealed class PropertySelector : ObservableObject
         else
         {
             // With a filter, only properties whose prototype type equals it are offered.
-            SelectionSource = filter_ != PrototypeType.None
+            SelectionSource = filter_ != PrototypeType.Undefined
                 ? controlNode.GetProperties().Where(property => property.GetPrototypeType() == filter_).ToList()
                 : controlNode.GetProperties().ToList();
         }
