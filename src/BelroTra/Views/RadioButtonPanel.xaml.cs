@@ -3,20 +3,14 @@ using System.Windows;
 using System.Windows.Controls;
 using WpfFramework.Controls;
 using WpfFramework.Mvvm;
-using WpfFramework.ViewModels;
 using BelroTra.ViewModels;
 using BelroTra.ViewModels.Buttons;
 using BelroTra.ViewModels.Controllers.Modules;
-using BelroTra.ViewModels.Forms;
-using BelroTra.ViewModels.Labs;
 using BelroTra.ViewModels.MetaCompiler;
 using BelroTra.ViewModels.Scripting;
-using BelroTra.ViewModels.Solutions;
 using BelroTra.ViewModels.TreeStructure;
-using BelroTra.Views.Base;
 using BelroTra.Views.ControlTypes;
 using BelroTra.Views.Forms;
-using BelroTra.Views.Solutions;
 using RadioButton = BelroTra.ViewModels.Buttons.RadioButton;
 
 namespace BelroTra.Views
