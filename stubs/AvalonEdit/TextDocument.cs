@@ -31,12 +31,7 @@ public sealed class TextDocument
 
   public int TextLength => text_.Length;
 
-  /// <summary>Setting the text replaces the whole document as one change.</summary>
-  public string Text
-  {
-    get => text_;
-    set => Replace(0, text_.Length, value ?? throw new ArgumentNullException(nameof(value)));
-  }
+  public string Text => text_;
 
   /// <summary>The version of the current text; a new one is made after every change.</summary>
   public ITextSourceVersion Version => version_;

@@ -28,15 +28,5 @@ public class TextSegment
     }
   }
 
-  /// <summary>Moving the end keeps the start and changes the length.</summary>
-  public int EndOffset
-  {
-    get => startOffset_ + length_;
-    set
-    {
-      if (value < startOffset_)
-        throw new ArgumentOutOfRangeException(nameof(value), value, "The end cannot be before the start.");
-      length_ = value - startOffset_;
-    }
-  }
+  public int EndOffset => startOffset_ + length_;
 }

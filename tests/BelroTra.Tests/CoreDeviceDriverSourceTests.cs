@@ -54,4 +54,39 @@ public class CoreDeviceDriverSourceTests
         Assert.Empty(source.GetDevices(PhysicalPort.Serial));
         Assert.False(source.TryGetDevice("ACME AV-2", PhysicalPort.Serial, out _));
     }
+
+    [Fact]
+    public void ALegacyDriverIsScannedWithoutItsVariantAndLoadsThroughTheLibrary()
+    {
+        const string Text = ".Models := AV-1\n.Manufacturer := Acme\n.Variant := Pro\n.Category := Amplifier\n.Connection := Serial\n\n!PowerOn := \"PWR1\\r\"\n";
+        var file = new FileInfo(Path.Join(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".DSL"));
+        File.WriteAllText(file.FullName, Text);
+        try
+        {
+            Assert.True(LegacyDriverParser.ScanDriver(file, out var models, out var manufacturer, out var port, out var category));
+            Assert.Equal(["AV-1"], models);
+            Assert.Equal(("Acme", PhysicalPort.Serial, "Amplifier"), (manufacturer, port, category));
+        }
+        finally
+        {
+            file.Delete();
+        }
+
+        var device = new DeviceDescriptionInternal(new DeviceKey("AV-1", "Acme", "", PhysicalPort.Serial), "Amplifier", "Acme/Amp.DSL");
+        using (var db = CoreDeviceDriverSource.OpenDatabase(readOnly: false))
+        {
+            CoreDeviceDriverSource.StoreDeviceIndex(db, PhysicalPort.Serial, [device]);
+            CoreDeviceDriverSource.StoreDeviceDriver(db, device, Text);
+        }
+
+        try
+        {
+            var driver = DeviceDriverLibrary.Create(LibraryMode.Standard).GetDeviceDriver(device.Key);
+            Assert.Equal(["PowerOn"], driver.Elements.Select(e => e.Name));
+        }
+        finally
+        {
+            CoreDeviceDriverSource.DeleteDatabase();
+        }
+    }
 }

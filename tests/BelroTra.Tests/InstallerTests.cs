@@ -103,7 +103,7 @@ public class InstallerComponentStateTests : IDisposable
     public void Dispose() => Directory.Delete(toolFolder_, recursive: true);
 
     [Fact]
-    public void AToolIsMissingUntilItsFileIsThereAndThenHasTheFileHash()
+    public void AToolIsMissingUntilItsFileIsThereAndThenHasTheFileHashAndABeacon()
     {
         var installer = new CountingInstaller(toolFolder_);
         var dfuUtil = new DfuUtilComponent(installer);
@@ -118,6 +118,8 @@ public class InstallerComponentStateTests : IDisposable
         Assert.Equal(path, dfuUtil.GetFilePath());
         Assert.Equal((InstallerStateType.Default, 0), (dfuUtil.State, installer.Missing));
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData("dfu"u8)), dfuUtil.LocalHash);
+        // The beacon that MainViewModel's first-run check looks for is written once the file is seen.
+        Assert.Equal(dfuUtil.LocalHash, File.ReadAllText(path + ".beacon2"));
     }
 
     [Fact]

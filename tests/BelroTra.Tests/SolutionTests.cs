@@ -45,6 +45,25 @@ public class SolutionSupportTests
     }
 }
 
+public class SolutionStatusTests
+{
+    [Fact]
+    public void ANodeHasOneRecordThatTakesItsNewLevelAndLeavesWithIt()
+    {
+        var status = new SolutionStatus(null!);
+        FakeNode amp = new("Amp"), page = new("Page");
+
+        status.AddRecord(amp, StatusLevel.Warning);
+        status.AddRecord(page, StatusLevel.Message);
+        status.AddRecord(amp, StatusLevel.Error);
+        Assert.Equal([(amp, StatusLevel.Error), (page, StatusLevel.Message)], status.Records.Select(r => ((INode)r.Node, r.Level)));
+
+        status.RemoveRecord(amp);
+        status.RemoveRecord(amp);
+        Assert.Equal([page], status.Records.Select(r => r.Node));
+    }
+}
+
 [Collection(AppFolderCollection.Name)]
 public class SolutionInfoTests
 {
@@ -62,6 +81,15 @@ public class SolutionInfoTests
         Assert.Equal(info, same);
         Assert.Equal(info.GetHashCode(), same.GetHashCode());
         Assert.NotEqual(info, new SolutionInfo(Path.Join(folder, "Other.nsln")));
+    }
+
+    [Fact]
+    public void ALocationThatExistsOnlyUnderTheOtherFolderIsWhereTheSolutionGoesAsTheFormCheckedIt()
+    {
+        var shared = AppFolder.JoinPath("Shared", includePersonal: false);
+        Directory.CreateDirectory(shared);
+
+        Assert.Equal(Path.Join(shared, "Demo.nsln"), new SolutionInfo(@".\Shared", "Demo").SolutionFile.AbsolutePath);
     }
 
     [Fact]

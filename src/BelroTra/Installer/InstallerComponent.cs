@@ -118,9 +118,21 @@ namespace BelroTra.Installer
                     var beaconPath = filePath + BeaconExtension;
                     return File.Exists(beaconPath) ? File.ReadAllText(beaconPath).Trim() : null;
                 }
-                return File.Exists(filePath) ? ComputeHash(filePath) : null;
+                if (!File.Exists(filePath))
+                {
+                    return null;
+                }
+
+                // A file found without its beacon gets one, so that MainViewModel warns of a first
+                // run only in a folder that the installer has not seen yet.
+                var hash = ComputeHash(filePath);
+                if (!File.Exists(filePath + BeaconExtension))
+                {
+                    File.WriteAllText(filePath + BeaconExtension, hash);
+                }
+                return hash;
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 AppLog.Append($"Installer cannot read {filePath} [{ex.Message}]");
                 return null;

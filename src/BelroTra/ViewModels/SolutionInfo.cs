@@ -15,7 +15,7 @@ internal sealed class SolutionInfo : IEquatable<SolutionInfo>
     /// The location may be relative to the app folder (".\...").
     /// </summary>
     public SolutionInfo(string locationPath, string name)
-        : this(Path.Join(AppFolderPath.MakeAbsolute(locationPath), MakeSolutionPath(name)))
+        : this(Path.Join(AppFolderPath.MakeAbsolute(locationPath, checkExists: true), MakeSolutionPath(name)))
     {
     }
 

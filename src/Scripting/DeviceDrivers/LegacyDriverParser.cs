@@ -1,29 +1,23 @@
 namespace Scripting.DeviceDrivers
 {
-    using System;
     using System.Collections.Generic;
     using System.IO;
     using Scripting.Utilities;
 
     //---- class LegacyDriverParser
     /// <summary>
-    /// Legacy .DSL drivers are not read: a scan reports that the file cannot be parsed, so the
-    /// caller logs it and leaves the file out of the index.
+    /// Legacy .DSL drivers are read by DriverParser; they have no variant, so a scan drops it.
     /// </summary>
     internal static class LegacyDriverParser
     {
         public static bool ScanDriver(FileInfo file, out IReadOnlyCollection<string> models, out string manufacturer, out PhysicalPort port, out string category)
         {
-            models = Array.Empty<string>();
-            manufacturer = string.Empty;
-            port = PhysicalPort.Undefined;
-            category = string.Empty;
-            return false;
+            return DriverParser.ScanDriver(file, out models, out manufacturer, out _, out port, out category);
         }
 
         public static DeviceDriver CreateDeviceDriver(DeviceKey device, string sourcePath, byte[] sourceSignature, Stream stream)
         {
-            throw new NotSupportedException();
+            return DriverParser.CreateDeviceDriver(device, sourcePath, sourceSignature, stream);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace BelroTra.ViewModels.Controllers
    /// Named action node whose only event handler is "Execute".
    /// </summary>
    [System.ComponentModel.DisplayName("Action")]
-   internal class ControllerAction : ComponentBase, IAction
+   internal class ControllerAction : ComponentBase, IAction, IHaveEventHandlers
    {
       private const string MyDefaultName = "Unnamed";
       private const string MyFallbackName = "Unnamed";

@@ -90,7 +90,10 @@ internal class DeviceControlImageBuilder : ImageBuilder
             {
                 case StatePrototype statePrototype:
                 {
-                    foreach (var state in statePrototype.States)
+                    // A state that no SetStateProperty code sets (a read-only property, or one its
+                    // getter alone reports) gets no set record.
+                    foreach (var state in statePrototype.States.Where(s => property.DriverProperty.ClientCodes
+                                 .Any(cc => cc.Type == ClientCodeType.SetStateProperty && cc.State == s)))
                     {
                         var (id, content) = BuildSetStatePropertyRecord(clientHeader, property, state);
                         builder.AddContent(id, content.Span);
@@ -129,8 +132,6 @@ internal class DeviceControlImageBuilder : ImageBuilder
     private static (uint Id, ReadOnlyMemory<byte> Content) BuildSetStatePropertyRecord(ClientHeader clientHeader,
         DevicePropertyAdapter property, string state)
     {
-        // Every declared state must have a matching SetStateProperty code, or First throws and the
-        // build fails.
         var clientCode = property.DriverProperty.ClientCodes
             .First(cc => cc.Type == ClientCodeType.SetStateProperty && cc.State == state);
         var byteCode = clientCode.ByteCode;

@@ -16,12 +16,6 @@ class ChipElement : UserControlEx
         EventManager.RegisterClassHandler(typeof(ChipElement), ChipClickEvent, new ChipClickEventHandler(OnChipClick));
     }
 
-    public event ChipClickEventHandler ChipClick
-    {
-        add { AddHandler(ChipClickEvent, value); }
-        remove { RemoveHandler(ChipClickEvent, value); }
-    }
-
     private static void OnChipClick(object sender, ChipClickEventArgs e)
     {
         var editor = ((ChipElement)sender).ScriptEditor;
