@@ -151,4 +151,14 @@ partial class StyleLibraryEditor : UserControlEx, IViewModelView
         VisualState clone = ButtonStyleFactory.Clone(selectedVisualState);
         clone.Solution.BringToFront(clone, true);
     }
+    /// <summary>
+    /// Moves the selected visual state of the selected button style one place up; the first state
+    /// stays where it is.
+    /// </summary>
+    private void MoveUpVisualState_Click(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        if ((DataContext is not StyleLibrary styleLibrary)) return;
+        styleLibrary.ButtonStyleContainer.SelectedChild?.VisualStateContainer.SelectedChild?.MoveUp();
+    }
 }
