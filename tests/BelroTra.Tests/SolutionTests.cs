@@ -56,7 +56,7 @@ public class SolutionStatusTests
         status.AddRecord(amp, StatusLevel.Warning);
         status.AddRecord(page, StatusLevel.Message);
         status.AddRecord(amp, StatusLevel.Error);
-        Assert.Equal([(amp, StatusLevel.Error), (page, StatusLevel.Message)], status.Records.Select(r => ((INode)r.Node, r.Level)));
+        Assert.Equal([(amp, StatusLevel.Error), (page, StatusLevel.Message)], status.Records.Select(r => (r.Node, r.Level)));
 
         status.RemoveRecord(amp);
         status.RemoveRecord(amp);
@@ -68,7 +68,7 @@ public class SolutionStatusTests
 public class SolutionInfoTests
 {
     [Fact]
-    public void ARelativeLocationAndANameGiveTheSolutionFile()
+    public void ARelativeLocationAndANameGiveTheSolutionFileWhereTheFormFoundTheLocation()
     {
         Assert.Equal("Demo.nsln", SolutionInfo.MakeSolutionPath("Demo"));
         var folder = AppFolder.JoinPath("Solutions");
@@ -81,14 +81,11 @@ public class SolutionInfoTests
         Assert.Equal(info, same);
         Assert.Equal(info.GetHashCode(), same.GetHashCode());
         Assert.NotEqual(info, new SolutionInfo(Path.Join(folder, "Other.nsln")));
-    }
 
-    [Fact]
-    public void ALocationThatExistsOnlyUnderTheOtherFolderIsWhereTheSolutionGoesAsTheFormCheckedIt()
-    {
+        // A location that exists only under the other folder is where the solution goes, as the
+        // new solution form checked it.
         var shared = AppFolder.JoinPath("Shared", includePersonal: false);
         Directory.CreateDirectory(shared);
-
         Assert.Equal(Path.Join(shared, "Demo.nsln"), new SolutionInfo(@".\Shared", "Demo").SolutionFile.AbsolutePath);
     }
 
