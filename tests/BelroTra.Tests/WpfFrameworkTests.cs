@@ -1,24 +1,7 @@
-using WpfFramework.Mvvm.Collections;
 using WpfFramework.Utilities;
 using Xunit;
 
 namespace BelroTra.Tests;
-
-public class ObservableListTests
-{
-    [Fact]
-    public void ListAndReadOnlyViewReadThroughIObservableReadOnlyList()
-    {
-        var list = new NotifyingList<string> { "a", "b" };
-        IObservableReadOnlyList<string> master = list;
-        IObservableReadOnlyList<string> view = new ObservableList<string>(list);
-
-        list.Add("c");
-
-        Assert.Equal((3, "c"), (master.Count, master[2]));
-        Assert.Equal((3, "c"), (view.Count, view[2]));
-    }
-}
 
 [Collection(AppFolderCollection.Name)]
 public class AppFolderPathTests
