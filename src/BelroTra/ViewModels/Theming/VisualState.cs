@@ -120,7 +120,7 @@ internal sealed class VisualState : NodeBase, ISupportRename
         this.Background = new(this, model, StyleLibrary, source.Background);
         this.Foreground = new(this, model, StyleLibrary, source.Foreground);
 
-        this.altColorsEnabled_ = source.altColorsEnabled_;
+        this.liveAltColorsEnabled_ = this.altColorsEnabled_ = (Background.GetAltEnabled() || Foreground.GetAltEnabled());
 
         model.DefineAttributeSetDefault(LabelXName, emptyIsNull: true);
         // SetLabel returns the value it stored, so the live label equals the committed one and no
