@@ -93,7 +93,7 @@ namespace BelroTra.Dashboard.ViewModels
 
 				return list.AsReadOnly();
 			}
-			catch (Exception ex) when (ex is ArgumentException || ex is IOException || ex is System.Security.SecurityException)
+			catch (Exception ex) when (ex is ArgumentException || ex is IOException || ex is System.Security.SecurityException || ex is UnauthorizedAccessException)
 			{
 				AppLog.Append("Unexpected error");
 				AppLog.Append("=> " + ex.Message);
