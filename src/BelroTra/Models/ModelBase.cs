@@ -31,9 +31,9 @@ namespace BelroTra.Models
       XElement thisElement = Element;
       if (!replaceAttributes) {
         foreach (XAttribute sourceAttribute in sourceElement.Attributes()) {
-          // In merge mode every source attribute is added whether or not it was defined, and no
-          // records are touched.
-          thisElement.Add(sourceAttribute);
+          // In merge mode every source attribute is added or overwritten whether or not it was
+          // defined, and no records are touched.
+          thisElement.SetAttributeValue(sourceAttribute.Name, sourceAttribute.Value);
         }
       } else {
         // Replace mode works only from the defined records, so at least one attribute must have
