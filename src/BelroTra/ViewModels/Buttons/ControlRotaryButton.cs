@@ -254,7 +254,8 @@ internal class ControlRotaryButton : RotaryButtonBase
             // handlers.
             if (value)
             {
-                Model.SetAttribute(MuteOnPressValueXName, MuteOnPressValue);
+                muteOnPressValue_ = MuteOnPressValue;
+                Model.SetAttribute(MuteOnPressValueXName, muteOnPressValue_);
                 EventHandlerSection.ResetEventHandlers();
             }
             else
@@ -394,6 +395,11 @@ internal class ControlRotaryButton : RotaryButtonBase
         }
 
         RangeStep scaleRange = rangePrototype.GetRange();
+        if (scaleRange.Step == 0)
+        {
+            // Cannot determine rounding. Treat button as continuous rotary.
+            return new RangeStep(min, max, 1);
+        }
 
         // Step is worked out in units of the property's own step, rounded, then scaled back so the
         // result is always a whole multiple of it. Example: min 0, max 100, 25 steps, property
@@ -457,8 +463,12 @@ internal class ControlRotaryButton : RotaryButtonBase
             RangeSteps = DefaultRangeSteps;
         }
 
-        // Moves the mute value to the new minimum; it is persisted only if mute on press is on.
-        MuteOnPressValue = range.Minimum;
+        // Moves the mute value to the new minimum when it lies outside the new range; it is
+        // persisted only if mute on press is on.
+        if (!range.ValidateValue(MuteOnPressValue))
+        {
+            MuteOnPressValue = range.Minimum;
+        }
 
         UpdateRangeErrorMessages();
     }
