@@ -87,7 +87,7 @@ class MultiActionButton : MultipleStateButton {
 
   internal void OnActionChangedCallback(MultiActionState state, bool actionSelected) {
     if (actionSelected) {
-      if (state.IsActive)
+      if (!state.IsActive)
         state.IsActive = true;
       else
         BringActionToFront();
