@@ -50,7 +50,7 @@ internal sealed class VisualStatePointer : VisualStatePointerBase
 
 		// Only an unresolved name is matched against newly added nodes; a state that already
 		// resolved is kept.
-		if (VisualState != null)
+		if (visualState_ != null)
 			return;
 
 		if (VisualStateName is null)
@@ -201,8 +201,8 @@ internal sealed class VisualStatePointer : VisualStatePointerBase
 			return;
 		}
 
-		// The getter falls back to the fallback state, so this branch does not trigger as shown.
-		if (VisualState is null)
+		// The getter falls back to the fallback state, so the unresolved field is checked here.
+		if (visualState_ is null)
 		{
 			SetErrorMessage($"Unable to locate visual state: {VisualStateName}");
 			return;
