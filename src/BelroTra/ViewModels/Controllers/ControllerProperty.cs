@@ -141,11 +141,16 @@ internal sealed class ControllerProperty :
             }
 
             valueUpdateLock_ = true;
-            value_ = value;
-            Solution.OnNodeBroadcast(Controller, BroadcastOperation.ValueChanged, new BroadcastValueChangedArgs(this, value_));
-            // The lock is not cleared if the broadcast throws, so later sets would be ignored as
-            // cyclic.
-            valueUpdateLock_ = false;
+            try
+            {
+                value_ = value;
+                Solution.OnNodeBroadcast(Controller, BroadcastOperation.ValueChanged, new BroadcastValueChangedArgs(this, value_));
+            }
+            finally
+            {
+                // The lock is cleared even if the broadcast throws.
+                valueUpdateLock_ = false;
+            }
 
             RaisePropertyChanged();
         }
