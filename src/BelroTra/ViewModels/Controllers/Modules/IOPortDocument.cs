@@ -16,7 +16,7 @@ namespace BelroTra.ViewModels.Controllers.Modules
 
         /// <summary>
         /// Indexed by port number, which starts at 1, so entry 0 is empty; a port number above 4
-        /// falls outside this array.
+        /// falls outside this array and gets a name of the same form.
         /// </summary>
         private static readonly string[] MyDefaultNames = new string[]
         {
@@ -42,7 +42,7 @@ namespace BelroTra.ViewModels.Controllers.Modules
         private IOPortLevel defaultLevel_;
 
         public IOPortDocument(IOPortContainer parent, NodeModel parentModel, int portNumber, XElement? element)
-            : base(new NodeModel(MyXName, element), parent, MyDefaultNames[portNumber])
+            : base(new NodeModel(MyXName, element), parent, portNumber < MyDefaultNames.Length ? MyDefaultNames[portNumber] : "IO #" + portNumber)
         {
             Model.InitAndConnect(this, parentModel);
 
