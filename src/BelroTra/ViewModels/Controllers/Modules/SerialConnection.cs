@@ -302,7 +302,7 @@ namespace BelroTra.ViewModels.Controllers.Modules
                 }
                 else if (value == SerialConnectionMode.InfraRed)
                 {
-                    if (mode_ == SerialConnectionMode.Serial)
+                    if (mode_ == SerialConnectionMode.Serial || mode_ == SerialConnectionMode.Mixed)
                     {
                         SerialDevice = null;
                     }
