@@ -63,14 +63,19 @@ namespace BelroTra.ViewModels.Devices
                     return;
                 }
 
-                // If a broadcast handler throws, the lock is never released and every later set is
-                // dropped.
+                // The lock is released even if a broadcast handler throws.
                 valueUpdateLocked_ = true;
-                value_ = value;
-                Solution.OnNodeBroadcast(Device, 
-                                         BroadcastOperation.ValueChanged, 
-                                         new BroadcastValueChangedArgs(this, value_));
-                valueUpdateLocked_ = false;
+                try
+                {
+                    value_ = value;
+                    Solution.OnNodeBroadcast(Device, 
+                                             BroadcastOperation.ValueChanged, 
+                                             new BroadcastValueChangedArgs(this, value_));
+                }
+                finally
+                {
+                    valueUpdateLocked_ = false;
+                }
             }
         }
 
