@@ -600,9 +600,9 @@ namespace BelroTra.ViewModels.MetaCompiler
                 var nextButtonState = buttonStates[i];
                 if (nextButtonState.IsValid && nextButtonState.IsIncluded)
                 {
-                    // The target id is looked up by state name here, while the fallback in the
-                    // toggle record was looked up from the state's State value.
-                    uint nextStateId = ControllerTable.GetStateId(nextButtonState.Name);
+                    // The target id is looked up from the state's State value, as the fallback in
+                    // the toggle record was.
+                    uint nextStateId = ControllerTable.GetStateId(nextButtonState.State);
                     return nextStateId;
                 }
             }
