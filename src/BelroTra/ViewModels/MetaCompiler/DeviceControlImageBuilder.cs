@@ -36,9 +36,8 @@ internal class DeviceControlImageBuilder : ImageBuilder
             for (var port = 1; port <= serialConns.Count; ++port)
             {
                 var serialConn = serialConns[port - 1];
-                // A connection holds one device at most: a serial device wins over infrared 0,
-                // which wins over infrared 1, so a second device on the same connection adds no
-                // records.
+                // Slot 0 holds the serial device or infrared device 0, so a serial device wins over
+                // infrared 0; infrared 1 adds its own records in every mode.
                 if (serialConn.SerialDevice is { } serialDevice)
                 {
                     var header = new SerialRawHeader(port, serialDevice);
@@ -51,7 +50,7 @@ internal class DeviceControlImageBuilder : ImageBuilder
                     var header = new InfraRedHeader(serialConn.InfraRedPort0, Controller, ir0Device);
                     AddDevice(builder, header, ir0Device);
                 }
-                else if (serialConn.InfraRedDevice1 is { } ir1Device)
+                if (serialConn.InfraRedDevice1 is { } ir1Device)
                 {
                     var header = new InfraRedHeader(serialConn.InfraRedPort1, Controller, ir1Device);
                     AddDevice(builder, header, ir1Device);
