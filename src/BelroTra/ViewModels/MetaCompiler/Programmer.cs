@@ -30,6 +30,11 @@ namespace BelroTra.ViewModels.MetaCompiler
         protected override void OnLoaded(SolutionDocument? solution)
         {
             base.OnLoaded(solution);
+            if (tokenSource_.IsCancellationRequested)
+            {
+                tokenSource_.Dispose();
+                tokenSource_ = new CancellationTokenSource();
+            }
             // The polling loop is not awaited. It runs until the token is cancelled on unload or
             // dispose.
             StartEnumerationTask(tokenSource_.Token);
@@ -38,8 +43,8 @@ namespace BelroTra.ViewModels.MetaCompiler
         protected override void OnUnloaded(SolutionDocument? solution)
         {
             base.OnUnloaded(solution);
-            // Cancelling stops the polling loop at its next check or delay. The source is not
-            // reset, so a page loaded again after this never restarts polling with this token.
+            // Cancelling stops the polling loop at its next check or delay. The source is replaced
+            // when the page is loaded again, so polling restarts with a fresh token.
             tokenSource_.Cancel();
         }
 
@@ -229,7 +234,7 @@ namespace BelroTra.ViewModels.MetaCompiler
         /// <summary>
         /// Long-polls the connector. The first request fetches the full list, and each later
         /// request passes back the Update counter from the previous reply. An empty reply drops the
-        /// client and reconnects at once without a delay. Any exception starts a retry after a
+        /// client and counts as a failure. Any failure starts a retry after a
         /// delay.
         /// </summary>
         private async Task StartEnumerationTask(CancellationToken ct)
@@ -276,6 +281,7 @@ namespace BelroTra.ViewModels.MetaCompiler
                         if (response.Content is null)
                         {
                             restClient.Dispose();
+                            failed = true;
                             break;
                         }
                         else
@@ -298,7 +304,6 @@ namespace BelroTra.ViewModels.MetaCompiler
                     failed = true;
                 }
 
-                // A break out of the polling loop without an exception reconnects straight away.
                 if (!failed)
                     continue;
 
@@ -408,7 +413,7 @@ namespace BelroTra.ViewModels.MetaCompiler
 
         private bool disposed_;
 
-        private readonly CancellationTokenSource tokenSource_;
+        private CancellationTokenSource tokenSource_;
 
         private string? message_;
 
