@@ -181,6 +181,8 @@ internal class EventHandlerSelectorList : NodeLeaf
 
         if (previousSelection is null)
         {
+            // A container that had no selected child now has one, so its section must appear.
+            Build();
             return;
         }
 
