@@ -81,9 +81,8 @@ internal sealed class GenericParam : ObservableObject
                 }
                 else
                 {
-                    // This parse uses the current culture, but GetValueAsDouble parses with the
-                    // invariant culture.
-                    if (!double.TryParse(value, out var number))
+                    // This parse uses the invariant culture, as GetValueAsDouble does.
+                    if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
                     {
                         throw new ArgumentException("Number required", nameof(value));
                     }
