@@ -80,8 +80,11 @@ internal class SolutionDocument : NodeBase, ISupportPreWriteNotification, IDispo
         if (!disposed_)
         {
             // Disposes the programmer and the archive, which closes the solution file stream.
-            Programmer.Dispose();
-            Archive.Dispose();
+            if (disposing)
+            {
+                Programmer.Dispose();
+                Archive.Dispose();
+            }
             disposed_ = true;
         }
     }
