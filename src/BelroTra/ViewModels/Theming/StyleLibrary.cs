@@ -242,7 +242,7 @@ internal class StyleLibrary : NodeBase, IEditorNode
     /// </summary>
     public void ResetLibrary()
     {
-        if (LibraryMatchTheme) return;
+        if (LibraryMatchTheme || SelectedTheme is null) return;
 
         ResetLibrary(SelectedTheme);
     }
