@@ -175,7 +175,7 @@ internal class SwatchColor : ObservableObject, ISwatchColor
         Index = index;
 
         // The modulo keeps indexes past the 16 built-in colours in range: index 17 defaults to
-        // White, the colour at 1. The built-in name lookup has no such wrap.
+        // White, the colour at 1. The built-in name lookup for a stored colour wraps the same way.
         argb_ = BuiltinThemeColors[index % BuiltinThemeColors.Length];
 
         if (element is null)
@@ -195,7 +195,7 @@ internal class SwatchColor : ObservableObject, ISwatchColor
             var nameAttribute = element.Attribute(NameXName);
             if (nameAttribute is null)
             {
-                nameAttribute_ = new XAttribute(NameXName, BuiltinThemeNames[index]);
+                nameAttribute_ = new XAttribute(NameXName, BuiltinThemeNames[index % BuiltinThemeNames.Length]);
                 element.Add(nameAttribute_);
             }
             else
