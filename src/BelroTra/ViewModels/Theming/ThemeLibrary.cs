@@ -191,6 +191,9 @@ namespace BelroTra.ViewModels.Theming
                     catch (IOException)
                     {
                     }
+                    catch (UnauthorizedAccessException)
+                    {
+                    }
                     break;
             }
         }
