@@ -355,21 +355,19 @@ internal abstract class NodeBase : ObservableObject, INode, INodeErrorAPI
         if (children_ is null || !children_.Contains(child))
             throw new InvalidOperationException();
 
-        // Runs after the child's flag changed, so the first selected child may be the reporting
-        // child itself.
-        var previousSelection = children_.FirstOrDefault(b => b.IsSelected);
-        if (child == previousSelection)
+        // Runs after the child's flag changed, so the reporting child is excluded from the lookup.
+        var previousSelection = children_.FirstOrDefault(b => b != child && b.IsSelected);
+        if (!isSelected)
         {
-            if (isSelected)
+            // A deselection caused by selecting another child is broadcast by that selection.
+            if (previousSelection is not null)
                 return;
-            BroadcastSelectionChanged(null, previousSelection);
+            BroadcastSelectionChanged(null, child);
         }
         else
         {
-            if (!isSelected)
-                return;
             // Deselecting the previous child re-enters this method, but it returns early because
-            // the new child is now found first or isSelected is false.
+            // the new child is already selected.
             if (previousSelection is not null)
                 previousSelection.IsSelected = false;
             BroadcastSelectionChanged(child, previousSelection);
