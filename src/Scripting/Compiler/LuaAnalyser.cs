@@ -122,11 +122,17 @@ namespace Scripting.Compiler
                 errors_.Clear();
             }
 
-            // If a validator throws, ClearReader is not reached and this instance rejects later
+            // If a validator throws, ClearReader still runs, so this instance accepts later
             // calls to Analyse.
             SetReader(scriptReader, lookup, textProcessor);
-            GetLuaFunctions(AnalyseValidateFunc);
-            ClearReader();
+            try
+            {
+                GetLuaFunctions(AnalyseValidateFunc);
+            }
+            finally
+            {
+                ClearReader();
+            }
 
             return errors_.Count == 0;
         }
@@ -985,8 +991,14 @@ namespace Scripting.Compiler
             SetReader(scriptReader);
             // The generator receives calls with no validation, and true is returned whatever the
             // script contains.
-            GetLuaFunctions(arguments => generator.AppendFunction(arguments));
-            ClearReader();
+            try
+            {
+                GetLuaFunctions(arguments => generator.AppendFunction(arguments));
+            }
+            finally
+            {
+                ClearReader();
+            }
 
             return true;
         }
