@@ -297,6 +297,11 @@ internal sealed class ClientCode
                 formatIrSeparator = false;
             }
 
+            if (infraRedMode && irSeparator)
+            {
+                formattedCtrlStrBuf_.Add(' ');
+            }
+
             // ASCII convert
             if (formatIrSeparator && formattedCtrlStrBuf_.Count - cursor >= bytesToAllocate)
             {
@@ -333,7 +338,7 @@ internal sealed class ClientCode
 
             // A hex run that ends the input leaves nothing to dispatch; the outer loop only ends
             // here.
-            if (ctrlStr.IsEmpty)
+            if (ctrlStr.IsEmpty && (lastChar == '\0' || char.IsWhiteSpace(lastChar) || IsHexDigit(lastChar)))
             {
                 break;
             }
