@@ -22,6 +22,12 @@ internal record EthernetClientDefinition : IClientDefinition
         PortNumber = 23;
     }
 
+    protected EthernetClientDefinition(EthernetClientDefinition original)
+    {
+        Protocol   = original.Protocol;
+        PortNumber = original.PortNumber;
+    }
+
     /// <summary>
     /// Only the port is checked; the init-only Protocol can hold an enum value that ToString
     /// rejects.
@@ -34,8 +40,8 @@ internal record EthernetClientDefinition : IClientDefinition
     }
 
     /// <summary>
-    /// The cached text is built once; "with" copies of the record copy the cache too, so a copy
-    /// with a changed Protocol or PortNumber still returns the old text.
+    /// The cached text is built once; "with" copies of the record start without a cached text,
+    /// so a copy with a changed Protocol or PortNumber builds its own text.
     /// </summary>
     public override string ToString()
     {
@@ -131,6 +137,16 @@ internal record EthernetClientDefinition : IClientDefinition
     public const int MaximumPort = 65535;
 
     private string? toStringCache_;
+
+    public virtual bool Equals(EthernetClientDefinition? other)
+    {
+        return other is not null && EqualityContract == other.EqualityContract && Protocol == other.Protocol && PortNumber == other.PortNumber;
+    }
+
+    public override int GetHashCode()
+    {
+        return HashCode.Combine(EqualityContract, Protocol, PortNumber);
+    }
 
     private bool VerifySelf() => VerifyPortNumber(PortNumber);
 }
