@@ -23,7 +23,11 @@ internal record InfraRedClientDefinition : IClientDefinition
   public int CarrierFrequency
   {
     get => carrierFrequency_;
-    init => carrierFrequency_ = value;
+    init
+    {
+      carrierFrequency_ = value;
+      toStringCache_ = null;
+    }
   }
 
   public bool IsValid => this.VerifySelf();
@@ -33,8 +37,7 @@ internal record InfraRedClientDefinition : IClientDefinition
 
   public override string ToString()
   {
-    // The text is built once and then reused. The cache field takes part in equality and hashing,
-    // so two equal frequencies compare unequal if only one has been printed.
+    // The text is built once and then reused. The cache field takes no part in equality and hashing.
     if (toStringCache_ != null)
     {
       return toStringCache_;
@@ -107,17 +110,17 @@ internal record InfraRedClientDefinition : IClientDefinition
 
   public override int GetHashCode()
   {
-    return (((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(carrierFrequency_)) * -1521134295) + EqualityComparer<String>.Default.GetHashCode(toStringCache_));
+    return (EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295) + EqualityComparer<int>.Default.GetHashCode(carrierFrequency_);
   }
 
   public virtual bool Equals(InfraRedClientDefinition other)
   {
-    return ((object)this == other) || ((other != null) && EqualityContract == other.EqualityContract && EqualityComparer<int>.Default.Equals(carrierFrequency_, other.carrierFrequency_) && EqualityComparer<String>.Default.Equals(toStringCache_, other.toStringCache_));
+    return ((object)this == other) || ((other != null) && EqualityContract == other.EqualityContract && EqualityComparer<int>.Default.Equals(carrierFrequency_, other.carrierFrequency_));
   }
 
   /// <summary>
-  /// A copy made with "with" keeps the cached text. That text then describes the original
-  /// frequency, even when the copy sets a new one.
+  /// A copy made with "with" keeps the cached text. Setting a new frequency on the copy clears
+  /// that text, so it is rebuilt from the new frequency.
   /// </summary>
   protected InfraRedClientDefinition(InfraRedClientDefinition original)
   {
