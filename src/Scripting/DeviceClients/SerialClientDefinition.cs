@@ -50,8 +50,8 @@ internal record SerialClientDefinition : IClientDefinition
 
   public override string ToString()
   {
-    // The text is built once and then reused. A copy made with "with" keeps the old cached text
-    // even after its fields change, and the cache also takes part in equality.
+    // The text is built once and then reused. A copy made with "with" starts without cached text,
+    // and the cache takes no part in equality.
     if (toStringCache_ != null)
     {
       return toStringCache_;
@@ -195,12 +195,12 @@ internal record SerialClientDefinition : IClientDefinition
 
   public override int GetHashCode()
   {
-    return (((((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(baudRate_)) * -1521134295 + EqualityComparer<SerialParity>.Default.GetHashCode(parity_)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(dataBits_)) * -1521134295 + EqualityComparer<SerialStopBits>.Default.GetHashCode(stopBits_)) * -1521134295 + EqualityComparer<String>.Default.GetHashCode(toStringCache_));
+    return ((((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(baudRate_)) * -1521134295 + EqualityComparer<SerialParity>.Default.GetHashCode(parity_)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(dataBits_)) * -1521134295 + EqualityComparer<SerialStopBits>.Default.GetHashCode(stopBits_));
   }
 
   public virtual bool Equals(SerialClientDefinition other)
   {
-    return ((object)this == other) || ((other != null) && EqualityContract == other.EqualityContract && EqualityComparer<int>.Default.Equals(baudRate_, other.baudRate_) && EqualityComparer<SerialParity>.Default.Equals(parity_, other.parity_) && EqualityComparer<int>.Default.Equals(dataBits_, other.dataBits_) && EqualityComparer<SerialStopBits>.Default.Equals(stopBits_, other.stopBits_) && EqualityComparer<String>.Default.Equals(toStringCache_, other.toStringCache_));
+    return ((object)this == other) || ((other != null) && EqualityContract == other.EqualityContract && EqualityComparer<int>.Default.Equals(baudRate_, other.baudRate_) && EqualityComparer<SerialParity>.Default.Equals(parity_, other.parity_) && EqualityComparer<int>.Default.Equals(dataBits_, other.dataBits_) && EqualityComparer<SerialStopBits>.Default.Equals(stopBits_, other.stopBits_));
   }
 
   protected SerialClientDefinition(SerialClientDefinition original)
@@ -209,6 +209,6 @@ internal record SerialClientDefinition : IClientDefinition
     parity_ = original.parity_;
     dataBits_ = original.dataBits_;
     stopBits_ = original.stopBits_;
-    toStringCache_ = original.toStringCache_;
+    toStringCache_ = null;
   }
 }
