@@ -80,8 +80,7 @@ internal sealed class DeveloperDeviceDriverSource: FileDeviceDriverSource
         else
           sb.Append("\n* ");
 
-        // Combined flag values match no case and throw; the outer catch then returns the exception
-        // message.
+        // Combined flag values match no case and are written using the enum's own names.
         sb.Append(item.State switch
         {
           FileStatus.Unaltered => "unaltered",
@@ -98,7 +97,7 @@ internal sealed class DeveloperDeviceDriverSource: FileDeviceDriverSource
           FileStatus.Unreadable => "unreadable",
           FileStatus.Ignored => "ignored",
           FileStatus.Conflicted => "conflicted",
-          _ => throw new NotSupportedException()
+          _ => item.State.ToString()
         });
         sb.Append(": \"").Append(item.FilePath).Append('"');
       }
