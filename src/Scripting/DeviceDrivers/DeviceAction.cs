@@ -45,7 +45,7 @@ internal sealed class DeviceAction: IDeviceElement
   /// </summary>
   public DeviceAction(string section, string name, ClientCode reqCode, ClientCode respCode = null)
   {
-    this.IsDefaultSection = section != null;
+    this.IsDefaultSection = section == null;
     this.Section = section ?? DefaultSection;
     this.Name = name;
     this.Definition = MakeDefinition(name);
