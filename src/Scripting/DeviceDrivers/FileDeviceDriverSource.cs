@@ -513,8 +513,8 @@ namespace Scripting.DeviceDrivers
             {
                 string path = e.FullPath;
                 // In recursive mode a renamed folder can bring drivers in or out of the scanned
-                // tree. Otherwise only a rename whose new name has a driver extension counts.
-                if ((recursiveSearch_ && IsFolder(path)) || IsDeviceDriverFile(path))
+                // tree. Otherwise only a rename whose old or new name has a driver extension counts.
+                if (IsDeviceDriverFile(e.OldFullPath) || (recursiveSearch_ && IsFolder(path)) || IsDeviceDriverFile(path))
                 {
                     InvokeOnFileSystemChanged();
                 }
