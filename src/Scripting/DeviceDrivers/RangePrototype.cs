@@ -87,6 +87,8 @@ sealed record RangePrototype : Prototype
 		var min = double.Parse(groups["from"].Value, CultureInfo.InvariantCulture);
 		var max = double.Parse(groups["to"].Value, CultureInfo.InvariantCulture);
 		var step = double.Parse(groups["step"].Value, CultureInfo.InvariantCulture);
+		if (step == 0)
+			return null;
 		// The text is kept exactly as given, so GetDefinition returns the user's spelling rather
 		// than a rebuilt form.
 		return new RangePrototype(min, max, step, definition);
