@@ -16,7 +16,7 @@ sealed record StatePrototype : Prototype
 	
 	public IReadOnlyList<string> States { get; }
 	/// <summary>
-	/// Cached on first use. This is sound only while States is never changed, which does not hold
+	/// Computed at construction. This is sound only while States is never changed, which does not hold
 	/// when a caller passes copyList false and then changes its list.
 	/// </summary>
 	public string StatesAsString => statesAsString_ ??= string.Join(", ", States);
@@ -150,6 +150,7 @@ sealed record StatePrototype : Prototype
 		: base(PrototypeType.State)
 		{
 		States = states;
+		statesAsString_ = string.Join(", ", states);
 		}
 
 	public bool ContainsState(string state)
@@ -203,7 +204,7 @@ sealed record StatePrototype : Prototype
 		}
 
 	/// <summary>
-	/// statesAsString_ stays null until first read, so the hash can change after StatesAsString is
+	/// statesAsString_ is set at construction, so the hash does not change when StatesAsString is
 	/// accessed.
 	/// </summary>
 	public override int GetHashCode()
