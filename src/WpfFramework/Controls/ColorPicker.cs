@@ -214,9 +214,13 @@ namespace WpfFramework.Controls
                 // Paired with RedSlider_ValueChanged to stop the slider and the property feeding
                 // each other. Only when the template supplies the slider does a component change
                 // move it, so only then is the flag advanced. Any other state here means the two
-                // sides went out of step, so this throws rather than loop.
+                // sides went out of step, so this throws rather than loop. ValueFirst here means the
+                // rounded value is written back before the slider caught up, so the flag stays.
                 switch (colorPicker.sliderUpdate_)
                 {
+                    case SliderUpdateType.ValueFirst:
+                        break;
+
                     case SliderUpdateType.Neutral:
                         colorPicker.sliderUpdate_ = SliderUpdateType.ValueFirst;
                         break;
@@ -252,6 +256,9 @@ namespace WpfFramework.Controls
             {
                 switch (colorPicker.sliderUpdate_)
                 {
+                    case SliderUpdateType.ValueFirst:
+                        break;
+
                     case SliderUpdateType.Neutral:
                         colorPicker.sliderUpdate_ = SliderUpdateType.ValueFirst;
                         break;
@@ -284,6 +291,9 @@ namespace WpfFramework.Controls
             {
                 switch (colorPicker.sliderUpdate_)
                 {
+                    case SliderUpdateType.ValueFirst:
+                        break;
+
                     case SliderUpdateType.Neutral:
                         colorPicker.sliderUpdate_ = SliderUpdateType.ValueFirst;
                         break;
