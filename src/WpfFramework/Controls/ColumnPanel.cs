@@ -32,6 +32,7 @@ namespace WpfFramework.Controls
 
         private static void OnUniformHeightChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            ((ColumnPanel)d).InvalidateArrange();
         }
 
         protected override Size MeasureOverride(Size availableSize)
