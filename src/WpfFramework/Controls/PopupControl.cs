@@ -236,12 +236,13 @@ namespace WpfFramework.Controls {
 			// Capture came back to this control, so the popup stays as it is.
 			if(Mouse.Captured == control) { return; }
 			
-			// Losing capture counts as leaving only when the new capture holder lies outside this
-			// control's visual tree.
+			// Losing capture counts as leaving when no element holds capture, or when the new capture
+			// holder lies outside this control's visual tree.
 			if(e.OriginalSource == control) {
 				if(
-					Mouse.Captured is DependencyObject mouseCapturedTarget1 && 
-					!ControlHelper.IsVisualAncestorOf(control, mouseCapturedTarget1)
+					Mouse.Captured == null ||
+					(Mouse.Captured is DependencyObject mouseCapturedTarget1 && 
+					!ControlHelper.IsVisualAncestorOf(control, mouseCapturedTarget1))
 				) { 
 					control.ClosePopup();
 				}
