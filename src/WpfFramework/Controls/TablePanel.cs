@@ -411,10 +411,11 @@ namespace WpfFramework.Controls
             for (int i = 0, count = columns.Length; i < count; ++i)
             {
                 var column = columns[i];
-                if (column.SizeUnit == ColumnSizeUnit.Auto)
+                if (column.SizeUnit == ColumnSizeUnit.Auto ||
+                    (column.SizeUnit == ColumnSizeUnit.Star && !DynamicStarWidthActive))
                 {
-                    // Auto columns measure their children without limit so they report their
-                    // natural width.
+                    // Auto columns, and star columns when star widths are not shared, measure
+                    // their children without limit so they report their natural width.
                     columnConstraints[i] = new Size(double.PositiveInfinity, double.PositiveInfinity);
                 }
                 else
