@@ -490,7 +490,7 @@ namespace WpfFramework.Mvvm.Collections
                 return;
             }
 
-            HashSet<T> localSet = (other as HashSet<T>) ?? new(other);
+            HashSet<T> localSet = (other as HashSet<T>) ?? new(other, set_.Comparer);
 
             for (int i = this.Items.Count - 1; i >= 0; --i)
             {
@@ -539,10 +539,10 @@ namespace WpfFramework.Mvvm.Collections
                 return;
             }
 
-            // Built with the default comparer. Items found in both are removed from this
+            // Built with set_'s comparer. Items found in both are removed from this
             // collection and from localSet, and whatever remains in localSet is appended. Example:
             // {a, b} against {b, c} removes b and appends c, giving {a, c}.
-            HashSet<T> localSet = new(other);
+            HashSet<T> localSet = new(other, set_.Comparer);
 
             for (int i = this.Items.Count - 1; i >= 0; --i)
             {
