@@ -35,7 +35,7 @@ internal readonly struct AppFolderPath : IEquatable<AppFolderPath> {
   public string AbsolutePath => absolutePath_;
   public string RelativePath => relativePath_;
 
-  public bool Matches(AppFolderPath other) => other.RelativePath.Equals(RelativePath,
+  public bool Matches(AppFolderPath other) => string.Equals(other.RelativePath, RelativePath,
       StringComparison.OrdinalIgnoreCase);
 
   public bool Matches(ReadOnlySpan<char> other) => other.Equals(RelativePath,
