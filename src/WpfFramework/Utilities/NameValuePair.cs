@@ -38,11 +38,11 @@ namespace WpfFramework.Utilities {
       return tuple_.GetHashCode();
     }
     /// <summary>
-    /// Forwarding passes the object to the tuple's own comparison, so a NameValuePair argument is
-    /// compared as a tuple would compare it.
+    /// Forwarding passes the object to the tuple's own comparison, unwrapping a NameValuePair
+    /// argument first so that it is compared as a tuple would compare it.
     /// </summary>
     Int32 IComparable.CompareTo(Object? obj) {
-      return ((IComparable)tuple_).CompareTo(obj);
+      return ((IComparable)tuple_).CompareTo(obj is NameValuePair<TValue> other ? other.tuple_ : obj);
     }
     Int32 IStructuralComparable.CompareTo(Object? other, IComparer comparer) {
       return ((IStructuralComparable)tuple_).CompareTo(other, comparer);
