@@ -260,19 +260,25 @@ namespace Scripting.Compiler
             using (var r = scriptReaderFactory())
             {
                 byteCodeBuilder_ = new List<byte>(32);
-                var success = analyser.AnalyseForGenerator(r, this);
-                if (success)
+                try
                 {
-                    // LastByteCode is set only when analysis succeeds; otherwise it stays empty
-                    // from the reset in Compile.
-                    LastByteCode = byteCodeBuilder_.ToArray();
-                }
+                    var success = analyser.AnalyseForGenerator(r, this);
+                    if (success)
+                    {
+                        // LastByteCode is set only when analysis succeeds; otherwise it stays empty
+                        // from the reset in Compile.
+                        LastByteCode = byteCodeBuilder_.ToArray();
+                    }
 
-                byteCodeBuilder_.Clear();
-                // The builder is set back to null so that AppendFunction throws if it is called
-                // outside a simplified compile.
-                byteCodeBuilder_ = null;
-                return success;
+                    return success;
+                }
+                finally
+                {
+                    byteCodeBuilder_.Clear();
+                    // The builder is set back to null, even if the generator throws, so that
+                    // AppendFunction throws if it is called outside a simplified compile.
+                    byteCodeBuilder_ = null;
+                }
             }
         }
 
