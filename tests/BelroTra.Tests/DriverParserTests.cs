@@ -61,6 +61,7 @@ public class DriverParserTests
 
         var power = Assert.IsType<DeviceAction>(driver.Elements[0]);
         Assert.Equal("Power", power.Section);
+        Assert.False(power.IsDefaultSection);
         Assert.Equal("PWR1\r"u8.ToArray(), power.ReqCode.ByteCode);
         Assert.Equal("OK\r"u8.ToArray(), power.RespCode.ByteCode);
 
@@ -124,5 +125,29 @@ public class DriverParserTests
 
         Assert.Equal(["PowerOn", "PowerOff"], driver.Elements.Select(e => e.Name));
         Assert.Same(SerialClientDefinition.Default, driver.ClientDefinition);
+    }
+
+    [Fact]
+    public void AControlStringRejectsAStrayLastCharAndShowsEveryInfraRedByte()
+    {
+        Assert.Null(ClientCode.CreateAction("Power", "50 57 52 x", infraRedMode: false));
+        Assert.Equal("!Power := 0102 03", ClientCode.CreateAction("Power", "01 02 03", infraRedMode: true)!.FormattedLine);
+    }
+
+    [Fact]
+    public void ClientDefinitionsCompareBySettingsAndACopyPrintsItsOwn()
+    {
+        var ir = new InfraRedClientDefinition { CarrierFrequency = 40000 };
+        var serial = new SerialClientDefinition { BaudRate = 19200 };
+        var eth = new EthernetClientDefinition { PortNumber = 80 };
+        Assert.Equal(["40000", "19200,n,8,1", "TCP:80"], [ir.ToString(), serial.ToString(), eth.ToString()]);
+
+        Assert.Equal(new InfraRedClientDefinition { CarrierFrequency = 40000 }, ir);
+        Assert.Equal(new SerialClientDefinition { BaudRate = 19200 }, serial);
+        Assert.Equal(new EthernetClientDefinition { PortNumber = 80 }, eth);
+        Assert.Equal(new SerialClientDefinition { BaudRate = 19200 }.GetHashCode(), serial.GetHashCode());
+        Assert.Equal("36000", (ir with { CarrierFrequency = 36000 }).ToString());
+        Assert.Equal("9600,n,8,1", (serial with { BaudRate = 9600 }).ToString());
+        Assert.Equal("UDP:80", (eth with { Protocol = IPProtocol.UDP }).ToString());
     }
 }

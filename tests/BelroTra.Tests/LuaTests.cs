@@ -93,6 +93,17 @@ public class LuaTests
     }
 
     [Fact]
+    public void AnAnalyserThatThrewOnOneScriptAnalysesTheNext()
+    {
+        var analyser = new LuaAnalyser();
+        Assert.Throws<InvalidCastException>(() =>
+            analyser.Analyse(new StringReader("set_property(\"Amp\", \"Volume\", true)"), new Lookup()));
+
+        Assert.False(analyser.Analyse(new StringReader("switch_page(\"Nowhere\")"), new Lookup()));
+        Assert.Single(analyser.LastErrors);
+    }
+
+    [Fact]
     public void SnippetsReachTheGeneratorAsWrittenWhateverTheCulture()
     {
         var culture = CultureInfo.CurrentCulture;

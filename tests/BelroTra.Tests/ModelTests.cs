@@ -78,6 +78,10 @@ public class ModelTests
         Assert.Equal(2, copies.Count);
         Assert.All(copies, copy => Assert.Same(element, copy.Parent));
         Assert.Equal(2, source.Elements().Count());
+
+        // Merge mode overwrites an attribute the element already holds.
+        model.ImportAttributes(XElement.Parse("<Style Name='Merged' Extra='y' />"));
+        Assert.Equal(["Name=Merged", "Other=x", "Color=Red", "Extra=y"], element.Attributes().Select(a => $"{a.Name}={a.Value}"));
     }
 
     [Fact]

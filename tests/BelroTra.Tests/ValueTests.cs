@@ -49,6 +49,10 @@ public class ValueTests
             Assert.False(StatePrototype.ValidateDefinition(bad));
         }
         Assert.Null(RangePrototype.CreateFromDefinition("0 to 10 step -1"));
+        Assert.Null(RangePrototype.CreateFromDefinition("0 to 10 step 0"));
+        int hash = states.GetHashCode();
+        Assert.Equal("On, Off", states.GetDefinition());
+        Assert.Equal(hash, states.GetHashCode());
     }
 
     [Fact]
