@@ -374,10 +374,10 @@ internal abstract class NodeBase : ObservableObject, INode, INodeErrorAPI
         }
     }
 
-    private void BroadcastSelectionChanged(INode? selection, INode? previousSelectiom)
+    private void BroadcastSelectionChanged(INode? selection, INode? previousSelection)
     {
         Solution.OnNodeBroadcast(this, BroadcastOperation.SelectionChanged,
-            new BroadcastSelectionChangedArgs(selection, previousSelectiom));
+            new BroadcastSelectionChangedArgs(selection, previousSelection));
     }
     #endregion
 

@@ -123,15 +123,15 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 	protected void CreateChildren<T>(IEnumerable<T> seeds, ChildCreatorFuncEx<T> childCreatorFunc)
 	{
 		SolutionSupport.AssertUnloadedAndSubTreeModifiable(this);
-		int num = 0;
+		int index = 0;
 		foreach (T seed in seeds)
 		{
-			TChildType val = childCreatorFunc(num, seed);
-			children_.Add(val);
-			OnChildInserted(num, val, num + 1);
-			num++;
+			TChildType child = childCreatorFunc(index, seed);
+			children_.Add(child);
+			OnChildInserted(index, child, index + 1);
+			index++;
 		}
-		childCount_ = num;
+		childCount_ = index;
 	}
 
 	protected void LoadChildren(ChildLoaderFunc childLoaderFunc)
@@ -143,20 +143,20 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 	{
 		SolutionSupport.AssertUnloadedAndSubTreeModifiable(this);
 		IEnumerable<XElement> childElements = Model.GetChildElements(null);
-		int num = 0;
-		foreach (XElement item in childElements)
+		int index = 0;
+		foreach (XElement childElement in childElements)
 		{
-			TChildType val = childLoaderFunc(num, item);
+			TChildType child = childLoaderFunc(index, childElement);
 			// A null result from the loader skips that element, so indexes passed to later calls
 			// count only the children kept.
-			if (val != null)
+			if (child != null)
 			{
-				children_.Add(val);
-				OnChildInserted(num, val, num + 1);
-				num++;
+				children_.Add(child);
+				OnChildInserted(index, child, index + 1);
+				index++;
 			}
 		}
-		childCount_ = num;
+		childCount_ = index;
 	}
 
 	public LoadState LoadState
@@ -195,9 +195,9 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 			}
 			if (children_ != null)
 			{
-				foreach (TChildType item in children_)
+				foreach (TChildType child in children_)
 				{
-					item.OnLoad(solution, operation);
+					child.OnLoad(solution, operation);
 				}
 			}
 			LoadState = LoadState.Loaded;
@@ -221,9 +221,9 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 			OnUnloading(solution);
 			if (children_ != null)
 			{
-				foreach (TChildType item2 in children_)
+				foreach (TChildType child in children_)
 				{
-					item2.OnLoad(solution, operation);
+					child.OnLoad(solution, operation);
 				}
 			}
 			if (nodeLeafs_ != null)
@@ -282,27 +282,27 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 		{
 			return;
 		}
-		foreach (var (node2, broadcastOperation, broadcastArgs) in messages)
+		foreach (var (node, broadcastOperation, broadcastArgs) in messages)
 		{
 			switch (broadcastOperation)
 			{
 			default:
 				throw new NotImplementedException();
 			case BroadcastOperation.Add:
-				OnNodeAdded(node2, renameAdd: false);
+				OnNodeAdded(node, renameAdd: false);
 				break;
 			case BroadcastOperation.Remove:
-				OnNodeRemoved(node2);
+				OnNodeRemoved(node);
 				break;
 			case BroadcastOperation.Rename:
 			{
 				BroadcastRenameArgs broadcastRenameArgs = (BroadcastRenameArgs)broadcastArgs;
-				OnNodeRenamed(node2, broadcastRenameArgs.Name, broadcastRenameArgs.PreviousName);
-				OnNodeAdded(node2, renameAdd: true);
+				OnNodeRenamed(node, broadcastRenameArgs.Name, broadcastRenameArgs.PreviousName);
+				OnNodeAdded(node, renameAdd: true);
 				break;
 			}
 			case BroadcastOperation.Changed:
-				OnNodeChanged(node2);
+				OnNodeChanged(node);
 				break;
 			case BroadcastOperation.SelectionChanged:
 			{
@@ -313,7 +313,7 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 			case BroadcastOperation.ValueChanged:
 			{
 				BroadcastValueChangedArgs broadcastValueChangedArgs = (BroadcastValueChangedArgs)broadcastArgs;
-				OnNodeValueChanged(node2, broadcastValueChangedArgs.Property, broadcastValueChangedArgs.Value);
+				OnNodeValueChanged(node, broadcastValueChangedArgs.Property, broadcastValueChangedArgs.Value);
 				break;
 			}
 			}
@@ -389,11 +389,11 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 			if (!SelectedChildInitialized)
 			{
 				SelectedChildInitialized = true;
-				TChildType? val = OnGetSelectedChild(null);
-				if (val != null)
+				TChildType? defaultChild = OnGetSelectedChild(null);
+				if (defaultChild != null)
 				{
-					selectedChild_ = val;
-					val.IsSelected = true;
+					selectedChild_ = defaultChild;
+					defaultChild.IsSelected = true;
 					BroadcastSelectionChanged(selectedChild_, null);
 				}
 			}
@@ -402,21 +402,21 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 		set
 		{
 			SelectedChildInitialized = true;
-			TChildType? val = selectedChild_;
-			if (value == val)
+			TChildType? previousChild = selectedChild_;
+			if (value == previousChild)
 			{
 				return;
 			}
 			selectedChild_ = value;
-			if (val != null)
+			if (previousChild != null)
 			{
-				val.IsSelected = false;
+				previousChild.IsSelected = false;
 			}
 			if (value != null)
 			{
 				value.IsSelected = true;
 			}
-			BroadcastSelectionChanged(selectedChild_, val);
+			BroadcastSelectionChanged(selectedChild_, previousChild);
 			RaisePropertyChanged("SelectedChild");
 		}
 	}
@@ -430,8 +430,8 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 			throw new InvalidOperationException();
 		}
 		SelectedChildInitialized = true;
-		TChildType? val = selectedChild_;
-		if (child == val)
+		TChildType? previousChild = selectedChild_;
+		if (child == previousChild)
 		{
 			if (isSelected)
 			{
@@ -439,18 +439,18 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 			}
 			// When the current child is deselected another one is chosen; if the same one comes
 			// back, as with a single child, it is re-selected and no broadcast is raised.
-			TChildType? val2 = OnGetSelectedChild(val);
-			if (val2 == val)
+			TChildType? nextChild = OnGetSelectedChild(previousChild);
+			if (nextChild == previousChild)
 			{
-				val.IsSelected = true;
+				previousChild.IsSelected = true;
 				return;
 			}
-			selectedChild_ = val2;
-			if (val2 != null)
+			selectedChild_ = nextChild;
+			if (nextChild != null)
 			{
-				val2.IsSelected = true;
+				nextChild.IsSelected = true;
 			}
-			BroadcastSelectionChanged(selectedChild_, val);
+			BroadcastSelectionChanged(selectedChild_, previousChild);
 			RaisePropertyChanged("SelectedChild");
 		}
 		else
@@ -460,11 +460,11 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 				return;
 			}
 			selectedChild_ = (TChildType)child;
-			if (val != null)
+			if (previousChild != null)
 			{
-				val.IsSelected = false;
+				previousChild.IsSelected = false;
 			}
-			BroadcastSelectionChanged(selectedChild_, val);
+			BroadcastSelectionChanged(selectedChild_, previousChild);
 			RaisePropertyChanged("SelectedChild");
 		}
 	}
@@ -483,20 +483,18 @@ internal abstract class SectionNode<TChildType> : ObservableObject, ISectionNode
 		{
 			return children_[0];
 		}
-		int num = Children.IndexOf(previousSelectedChild);
-		if (++num == Children.Count)
+		int index = Children.IndexOf(previousSelectedChild);
+		if (++index == Children.Count)
 		{
-			num = 0;
+			index = 0;
 		}
-		return Children[num];
+		return Children[index];
 	}
 
-	private void BroadcastSelectionChanged(TChildType? selection, TChildType? previousSelectiom)
+	private void BroadcastSelectionChanged(TChildType? selection, TChildType? previousSelection)
 	{
-		INode? selection2 = selection;
-		INode? previousSelection = previousSelectiom;
 		// Requires a solution; it throws if neither this section nor its ancestors have one.
-		Solution!.OnNodeBroadcast(this, BroadcastOperation.SelectionChanged, new BroadcastSelectionChangedArgs(selection2, previousSelection));
+		Solution!.OnNodeBroadcast(this, BroadcastOperation.SelectionChanged, new BroadcastSelectionChangedArgs(selection, previousSelection));
 	}
 
 	public IReadOnlyList<NameValueClass<TChildType?>> NullSelectionList
