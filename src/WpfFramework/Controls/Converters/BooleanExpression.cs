@@ -98,7 +98,7 @@ internal class BooleanExpression : MultiValueExpressionBase, IMultiValueConverte
   private bool ConvertValue(object value) {
     // Non-bool values are converted with the invariant culture, unlike BoolConverter, which uses
     // the binding culture.
-    bool flag = value is bool ? (bool)value : System.Convert.ToBoolean(value, System.Globalization.CultureInfo.InvariantCulture);
+    bool flag = value is bool b ? b : System.Convert.ToBoolean(value, System.Globalization.CultureInfo.InvariantCulture);
     return InvertValues ? !flag : flag;
   }
 
