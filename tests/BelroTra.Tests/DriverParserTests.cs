@@ -76,8 +76,6 @@ public class DriverParserTests
         Assert.Equal(3, volume.ClientCodes[0].FirstRange.Position);
     }
 
-    // The slips of issue 2.
-
     [Fact]
     public void ABadGetterResponseGivesAnEmptyDriver()
     {
