@@ -20,22 +20,22 @@ internal sealed class AppFolder {
   public static string? Create(string folderName, bool createPersonalFolder = true) {
     if (instance_ != null)
       throw new InvalidOperationException();
-    string path1 = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-    path1 = Path.Join(path1, CompanyFolder, folderName);
-    DirectoryInfo? appFolder = GetFolderInfo(path1);
+    string appFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    appFolderPath = Path.Join(appFolderPath, CompanyFolder, folderName);
+    DirectoryInfo? appFolder = GetFolderInfo(appFolderPath);
     if (appFolder is null)
-      return CannotOpenPrefix + path1;
+      return CannotOpenPrefix + appFolderPath;
 
     if (!createPersonalFolder) {
       instance_ = new AppFolder(appFolder);
       return null;
     }
 
-    string path2 = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-    path2 = Path.Join(path2, folderName);
-    DirectoryInfo? personalFolder = GetFolderInfo(path2);
+    string personalFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+    personalFolderPath = Path.Join(personalFolderPath, folderName);
+    DirectoryInfo? personalFolder = GetFolderInfo(personalFolderPath);
     if (personalFolder is null)
-      return CannotOpenPrefix + path2;
+      return CannotOpenPrefix + personalFolderPath;
 
     instance_ = new AppFolder(appFolder, personalFolder);
     return null;

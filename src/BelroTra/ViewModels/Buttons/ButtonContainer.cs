@@ -76,13 +76,13 @@ internal class ButtonContainer : SectionNode<ButtonDocument>
         }
 
         // The button must be a child of this container, otherwise ArgumentException.
-        Int32 num = this.Children.IndexOf(button);
-        if (num == -1)
+        Int32 index = this.Children.IndexOf(button);
+        if (index == -1)
         {
             throw new ArgumentException("not a button of", nameof(button));
         }
 
-        ButtonDocument button2 = ButtonDocument.Create(this, this.Model, num, type, button.Name);
-        this.SwapChildAt(num, button2);
+        ButtonDocument newButton = ButtonDocument.Create(this, this.Model, index, type, button.Name);
+        this.SwapChildAt(index, newButton);
     }
 }

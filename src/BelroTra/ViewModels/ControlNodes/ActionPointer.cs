@@ -33,11 +33,11 @@ namespace BelroTra.ViewModels.ControlNodes
 			// The attribute holds a global reference that splits into control node and action
 			// names; an unparsable value leaves the pointer unselected.
 			string? value = parentModel.DefineAttributeSetDefault(ActionXName, (string?)null);
-			if (value != null && SolutionSupport.DeconstructGlobalRef(value, out string? result, out string? result2))
+			if (value != null && SolutionSupport.DeconstructGlobalRef(value, out string? controlNodeName, out string? actionName))
 			{
 				actionSelected_ = true;
-				controlNodeName_ = result;
-				actionName_ = result2;
+				controlNodeName_ = controlNodeName;
+				actionName_ = actionName;
 			}
 			// GlobalName must be set before the constructor returns; no notification is raised
 			// because nothing is bound yet.

@@ -120,10 +120,10 @@ internal class ControllerContainer :
         base.OnChildInserted(index, child, count);
         // Adds the new controller to every existing sibling list except its own, if it already has
         // one.
-        foreach ((var c , var tuple1) in otherControllers_)
+        foreach ((var controller, var lists) in otherControllers_)
         {
-            if (c != child)
-                tuple1.Base.Add(child);
+            if (controller != child)
+                lists.Base.Add(child);
         }
     }
 
@@ -132,12 +132,12 @@ internal class ControllerContainer :
         base.OnChildRemoved(index, child, count);
         // A removed controller loses its own list entry; every other list drops the removed
         // controller.
-        foreach ((var c, var tuple1 ) in otherControllers_)
+        foreach ((var controller, var lists) in otherControllers_)
         {
-            if (c == child)
-                otherControllers_.Remove(c);
+            if (controller == child)
+                otherControllers_.Remove(controller);
             else
-                tuple1.Base.Remove(child);
+                lists.Base.Remove(child);
         }
     }
 }
