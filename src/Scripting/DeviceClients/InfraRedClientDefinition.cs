@@ -37,7 +37,8 @@ internal record InfraRedClientDefinition : IClientDefinition
 
   public override string ToString()
   {
-    // The text is built once and then reused. The cache field takes no part in equality and hashing.
+    // The text is built once and then reused. The cache field takes no part in equality and
+    // hashing.
     if (toStringCache_ != null)
     {
       return toStringCache_;

@@ -12,14 +12,14 @@ namespace Scripting.DeviceDrivers;
 /// </summary>
 sealed record StatePrototype : Prototype
 	{
-	string? statesAsString_;
+	readonly string statesAsString_;
 	
 	public IReadOnlyList<string> States { get; }
 	/// <summary>
-	/// Computed at construction. This is sound only while States is never changed, which does not hold
-	/// when a caller passes copyList false and then changes its list.
+	/// Built at construction. This is sound only while States is never changed, which does not
+	/// hold when a caller passes copyList false and then changes its list.
 	/// </summary>
-	public string StatesAsString => statesAsString_ ??= string.Join(", ", States);
+	public string StatesAsString => statesAsString_;
 	/// <summary>
 	/// Every factory rejects an empty list, so index 0 always exists.
 	/// </summary>

@@ -388,18 +388,13 @@ internal class ControlRotaryButton : RotaryButtonBase
         }
 
         RangePrototype rangePrototype = GetPropertyPrototype();
-        if (rangePrototype == null)
+        if (rangePrototype == null || rangePrototype.Step == 0)
         {
             // Cannot determine rounding. Treat button as continuous rotary.
             return new RangeStep(min, max, 1);
         }
 
         RangeStep scaleRange = rangePrototype.GetRange();
-        if (scaleRange.Step == 0)
-        {
-            // Cannot determine rounding. Treat button as continuous rotary.
-            return new RangeStep(min, max, 1);
-        }
 
         // Step is worked out in units of the property's own step, rounded, then scaled back so the
         // result is always a whole multiple of it. Example: min 0, max 100, 25 steps, property

@@ -234,8 +234,7 @@ namespace BelroTra.ViewModels.MetaCompiler
         /// <summary>
         /// Long-polls the connector. The first request fetches the full list, and each later
         /// request passes back the Update counter from the previous reply. An empty reply drops the
-        /// client and counts as a failure. Any failure starts a retry after a
-        /// delay.
+        /// client and counts as a failure. Any failure starts a retry after a delay.
         /// </summary>
         private async Task StartEnumerationTask(CancellationToken ct)
         {
@@ -243,7 +242,6 @@ namespace BelroTra.ViewModels.MetaCompiler
             while (true)
             {
                 RestClient? restClient = null;
-                var failed = false;
 
                 try
                 {
@@ -281,7 +279,6 @@ namespace BelroTra.ViewModels.MetaCompiler
                         if (response.Content is null)
                         {
                             restClient.Dispose();
-                            failed = true;
                             break;
                         }
                         else
@@ -301,11 +298,8 @@ namespace BelroTra.ViewModels.MetaCompiler
                 }
                 catch
                 {
-                    failed = true;
+                    // Every way out of the polling loop but cancellation is a failure.
                 }
-
-                if (!failed)
-                    continue;
 
                 try
                 {

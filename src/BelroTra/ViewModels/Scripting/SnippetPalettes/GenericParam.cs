@@ -82,7 +82,7 @@ internal sealed class GenericParam : ObservableObject
                 else
                 {
                     // This parse uses the invariant culture, as GetValueAsDouble does.
-                    if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
+                    if (!double.TryParse(value, CultureInfo.InvariantCulture, out var number))
                     {
                         throw new ArgumentException("Number required", nameof(value));
                     }

@@ -225,7 +225,7 @@ internal class PropertyChip : SnippetChip
 
                 // validate the value to fit the range of the selected operation.
                 if (IsRangeValue && 
-                    double.TryParse(value_, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var doubleValue))
+                    double.TryParse(value_, CultureInfo.InvariantCulture, out var doubleValue))
                 {
                     // Operation already returns the new value, so the check uses the range of the
                     // new operation.
@@ -299,7 +299,7 @@ internal class PropertyChip : SnippetChip
             }
             else
             {
-                if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
+                if (!double.TryParse(value, CultureInfo.InvariantCulture, out var number))
                 {
                     throw new ArgumentException("Number required", nameof(value));
                 }
