@@ -157,6 +157,7 @@ internal class PageDocument:
                 return;
 
             defaultPage_ = value;
+            Model.SetAttributeClearOnDefault(DefaultFlagXName, value);
             RaisePropertyChanged("DefaultPage");
             // UserCanDelete is derived from DefaultPage, so both notifications are needed for
             // bound views to refresh.
