@@ -182,8 +182,8 @@ internal class ToggleButton : MultipleStateButton
 			return;
 
 		states_.Move(index, 0);
-		// Invalid states are never included, so moving one leaves the saved string unchanged.
-		if (toggleState.IsValid)
+		// Excluded states are not saved, so moving one leaves the saved string unchanged.
+		if (toggleState.IsIncluded)
 			SetIncludedStatesAttribute();
 	}
 
@@ -194,7 +194,7 @@ internal class ToggleButton : MultipleStateButton
 			return;
 
 		states_.Move(index, index - 1);
-		if (toggleState.IsValid)
+		if (toggleState.IsIncluded)
 			SetIncludedStatesAttribute();
 	}
 
