@@ -210,6 +210,7 @@ internal sealed class VisualState : NodeBase, ISupportRename
 
         Background.ApplyDeferredUpdates();
         Foreground.ApplyDeferredUpdates();
+        AltColorsEnabled = LiveAltColorsEnabled;
 
         SetLabel(LiveLabel);
         SetSubLabel(LiveSubLabel);
@@ -225,7 +226,8 @@ internal sealed class VisualState : NodeBase, ISupportRename
     }
 
     /// <summary>
-    /// Resets every live value to its committed value. The model is left untouched.
+    /// Resets every live value to its committed value. The model is left untouched, except for
+    /// the alternate attributes, which switching alternates writes at once and which are put back.
     /// </summary>
     public void CancelDeferredUpdates()
     {
@@ -233,6 +235,9 @@ internal sealed class VisualState : NodeBase, ISupportRename
 
         LiveName = Name;
         SetLiveFont(Font, FontIsDefault);
+
+        // Before the channels reset, so that restored alternates reset their live colours too.
+        LiveAltColorsEnabled = AltColorsEnabled;
 
         Background.CancelDeferredUpdates();
         Foreground.CancelDeferredUpdates();
@@ -380,9 +385,10 @@ internal sealed class VisualState : NodeBase, ISupportRename
         {
             if (value == this.liveAltColorsEnabled_) return;
             this.liveAltColorsEnabled_ = value;
-            // Turning alternates on seeds each channel's alternate with its main colour. Turning
-            // them off removes the alternate attributes from the model straight away.
-            if (value) { Background.SetAltEnabled(); Foreground.SetAltEnabled(); }
+            // Turning alternates on seeds each channel's alternate with its main colour, or gives
+            // back the committed alternates while those are on. Turning them off removes the
+            // alternate attributes from the model straight away.
+            if (value) { Background.SetAltEnabled(!this.altColorsEnabled_); Foreground.SetAltEnabled(!this.altColorsEnabled_); }
             else { Background.ClearAltEnabled(); Foreground.ClearAltEnabled(); }
             RaisePropertyChanged(nameof(LiveAltColorsEnabled));
             if (value != this.altColorsEnabled_) HasDeferredUpdates = true;
@@ -862,16 +868,24 @@ internal sealed class VisualState : NodeBase, ISupportRename
 
         public bool GetAltEnabled() => this.altEnabled_;
 
-        internal void SetAltEnabled()
+        internal void SetAltEnabled(bool seed = true)
         {
             if (this.altEnabled_) return;
             this.altEnabled_ = true;
-            // The alternate colour starts as a copy of the main colour, and the model gets the
-            // alternate attribute straight away.
-            this.altIndex_ = this.index_;
-            this.liveAltIndex_ = this.liveIndex_;
-            this.altArgb_ = this.argb_;
-            this.liveAltArgb_ = this.liveArgb_;
+            // The alternate colour starts as a copy of the main colour, unless the kept alternate
+            // is restored, and the model gets the alternate attribute straight away.
+            if (seed)
+            {
+                this.altIndex_ = this.index_;
+                this.liveAltIndex_ = this.liveIndex_;
+                this.altArgb_ = this.argb_;
+                this.liveAltArgb_ = this.liveArgb_;
+            }
+            else
+            {
+                RaisePropertyChanged(nameof(AltIndex)); RaisePropertyChanged(nameof(AltARGB));
+                RaisePropertyChanged(nameof(LiveAltIndex)); RaisePropertyChanged(nameof(LiveAltARGB));
+            }
             this.parentModel_?.SetAttribute(this.altAttribute_, this.altIndex_, this.altArgb_);
         }
 
