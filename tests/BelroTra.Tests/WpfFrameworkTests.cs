@@ -17,5 +17,7 @@ public class AppFolderPathTests
         Assert.Equal(appOnly, AppFolderPath.MakeAbsolute(@".\app-only.txt", checkExists: true));
         Assert.Equal(AppFolder.JoinPath("app-only.txt"), AppFolderPath.MakeAbsolute(@".\app-only.txt"));
         Assert.Equal(AppFolder.JoinPath("missing.txt"), AppFolderPath.MakeAbsolute(@".\missing.txt", checkExists: true));
+        // A relative form stored for that file rebuilds the same file.
+        Assert.Equal(appOnly, new AppFolderPath(@".\app-only.txt").AbsolutePath);
     }
 }

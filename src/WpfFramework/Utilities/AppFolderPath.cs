@@ -26,7 +26,7 @@ internal readonly struct AppFolderPath : IEquatable<AppFolderPath> {
   }
 
   public AppFolderPath(string path, bool includePersonal = true) {
-    absolutePath_ = MakeAbsolute(path, includePersonal);
+    absolutePath_ = MakeAbsolute(path, includePersonal, checkExists: true);
     // The relative form is taken from the original argument, so an absolute path under a known
     // folder still gets a ".\" form.
     relativePath_ = MakeRelative(path);

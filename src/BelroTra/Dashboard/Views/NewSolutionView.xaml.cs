@@ -51,7 +51,7 @@ partial class NewSolutionView : UserControlEx, ISectionView
 		var section = Section;
 		// A stored location is made absolute against the application folder before the dialog sees
 		// it; null leaves the dialog's own default.
-		var location = section.Location; if (location != null) { location = U.AppFolderPath.MakeAbsolute(location, true); }
+		var location = section.Location; if (location != null) { location = U.AppFolderPath.MakeAbsolute(location, true, checkExists: true); }
 		using var fileDlg = new CommonOpenFileDialog()
 		{
 			Title = "Select Location",
