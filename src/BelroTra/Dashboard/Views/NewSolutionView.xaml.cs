@@ -49,8 +49,8 @@ partial class NewSolutionView : UserControlEx, ISectionView
 	{
 		e.Handled = true;
 		var section = Section;
-		// A stored location is made absolute against the application folder before the dialog sees
-		// it; null leaves the dialog's own default.
+		// A stored location is made absolute against the personal or application folder that holds
+		// it before the dialog sees it; null leaves the dialog's own default.
 		var location = section.Location; if (location != null) { location = U.AppFolderPath.MakeAbsolute(location, true, checkExists: true); }
 		using var fileDlg = new CommonOpenFileDialog()
 		{

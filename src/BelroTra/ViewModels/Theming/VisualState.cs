@@ -388,7 +388,7 @@ internal sealed class VisualState : NodeBase, ISupportRename
             // Turning alternates on seeds each channel's alternate with its main colour, or gives
             // back the committed alternates while those are on. Turning them off removes the
             // alternate attributes from the model straight away.
-            if (value) { Background.SetAltEnabled(!this.altColorsEnabled_); Foreground.SetAltEnabled(!this.altColorsEnabled_); }
+            if (value) { Background.SetAltEnabled(seed: !this.altColorsEnabled_); Foreground.SetAltEnabled(seed: !this.altColorsEnabled_); }
             else { Background.ClearAltEnabled(); Foreground.ClearAltEnabled(); }
             RaisePropertyChanged(nameof(LiveAltColorsEnabled));
             if (value != this.altColorsEnabled_) HasDeferredUpdates = true;
@@ -883,8 +883,12 @@ internal sealed class VisualState : NodeBase, ISupportRename
             }
             else
             {
-                RaisePropertyChanged(nameof(AltIndex)); RaisePropertyChanged(nameof(AltARGB));
-                RaisePropertyChanged(nameof(LiveAltIndex)); RaisePropertyChanged(nameof(LiveAltARGB));
+                // As in ClearAltEnabled, only the values that no longer read as the main colour
+                // are announced.
+                if (this.altIndex_ != this.index_) RaisePropertyChanged(nameof(AltIndex));
+                if (this.altArgb_ != this.argb_) RaisePropertyChanged(nameof(AltARGB));
+                if (this.liveAltIndex_ != this.liveIndex_) RaisePropertyChanged(nameof(LiveAltIndex));
+                if (this.liveAltArgb_ != this.liveArgb_) RaisePropertyChanged(nameof(LiveAltARGB));
             }
             this.parentModel_?.SetAttribute(this.altAttribute_, this.altIndex_, this.altArgb_);
         }
